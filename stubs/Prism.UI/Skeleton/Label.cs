@@ -1,0 +1,10 @@
+// Stand-in for the Prism UI engine: a plain skeleton, to be filled in.
+using System.Numerics;
+
+namespace Prism.UI;
+
+public class Label : Panel
+{
+    public string? Text { get; set; }
+    public void FontsChanged() => throw new NotImplementedException();
+}

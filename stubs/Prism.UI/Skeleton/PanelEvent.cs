@@ -1,0 +1,11 @@
+// Stand-in for the Prism UI engine: a plain skeleton, to be filled in.
+using System.Numerics;
+
+namespace Prism.UI;
+
+public class PanelEvent
+{
+    public string Name { get; set; }
+    public Panel? Target { get; set; }
+    public object? Value { get; set; }
+}
