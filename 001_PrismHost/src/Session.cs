@@ -174,7 +174,7 @@ internal sealed partial class Session : IDisposable
 
     static bool Unchanging(in UiQuad q, GlyphCache? glyphs) => q.Mode switch
     {
-        UiQuadMode.Solid => q.Resource is null,
+        UiQuadMode.Box => q.Resource is null,
         UiQuadMode.Glyph => glyphs is not null && glyphs.Get(q.Glyph.FontId, q.Glyph.GlyphIndex).Bitmap is null,
         _ => false,
     };
@@ -1198,7 +1198,7 @@ internal sealed partial class Session : IDisposable
     /// <summary>Sets the panel to mark, or none for handle 0; "gone" where the handle's panel no longer exists.</summary>
     string InspectHighlight(uint handle)
     {
-        _highlight = handle == 0 ? null : FromHandle<Panel>(handle);
+        _highlight = handle == 0 ? null : FromHandle<Panel>(handle) is { IsDeleted: false } panel ? panel : null;
         // Handle 0 clears the mark and returns "ok"; a stale handle returns "gone".
         return _highlight is null && handle != 0 ? "gone" : "ok";
     }

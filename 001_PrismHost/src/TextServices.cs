@@ -237,6 +237,25 @@ internal sealed class TextServices
         this._sentGeneration = -1;
     }
 
+    /// <summary>
+    /// Send the curve and band texels the engine does not have yet: all of them after ResendAll or a new generation.
+    /// </summary>
+    /// <param name="send">Takes the kind (0 curves, 1 bands), the first slot, the slot count and the slots' floats.</param>
+    public void SendGlyphData(Action<int, int, int, ReadOnlySpan<float>> send)
+    {
+        if (this._sentGeneration != this.Glyphs.Generation)
+        {
+            this._sentGeneration = this.Glyphs.Generation;
+            this._sentCurves = this._sentBands = 0;
+        }
+
+        int curves = this.Glyphs.CurveSlots, bands = this.Glyphs.BandSlots;
+        if (curves > this._sentCurves) { send(0, this._sentCurves, curves - this._sentCurves, this.Glyphs.CurveData[(this._sentCurves * 4)..]); }
+        if (bands > this._sentBands) { send(1, this._sentBands, bands - this._sentBands, this.Glyphs.BandData[(this._sentBands * 2)..]); }
+        this._sentCurves = curves;
+        this._sentBands = bands;
+    }
+
     /// <summary>Arabic → Japanese → emoji, registered after the bundled faces.</summary>
     private static readonly string[] s_fallbacks = { "Noto Sans Arabic", "Noto Sans JP", "Twemoji Mozilla" };
 }

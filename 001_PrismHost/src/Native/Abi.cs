@@ -9,7 +9,7 @@ internal static class Abi
     /// <summary>
     /// Both sides must agree on this number; change it whenever any shared layout below changes.
     /// </summary>
-    public const uint Version = 25;
+    public const uint Version = 26;
     /// <summary>
     /// All bits set, used as the AnyRoot value in place of a root id.
     /// </summary>
@@ -34,16 +34,18 @@ public unsafe struct NativeApi
     public delegate* unmanaged[Cdecl]<int, int, int, byte*, void> TextureData;
     public delegate* unmanaged[Cdecl]<int, void> TextureRelease;
     public delegate* unmanaged[Cdecl]<byte*, int, float*, float*, int> SvgSize;
-    public delegate* unmanaged[Cdecl]<byte*, int, int, int, byte*, int, int> SvgRender;
-    public delegate* unmanaged[Cdecl]<byte*, int, int*, int*, int> EngineTexture;
+    public delegate* unmanaged[Cdecl]<byte*, int, int, int, byte*, int, int> SvgRenderSlot;
+    public delegate* unmanaged[Cdecl]<byte*, int, int*, int*, int> EngineTextureSlot;
     public delegate* unmanaged[Cdecl]<ulong, int, byte*, int, int*, int*, int> SteamAvatar;
-    public delegate* unmanaged[Cdecl]<int, byte*, int, MovieStatus*, byte*, int, int> MovieOpen;
-    public delegate* unmanaged[Cdecl]<int, int, double, void> MovieControl;
-    public delegate* unmanaged[Cdecl]<int, MovieStatus*, int> MovieStatus;
+    public delegate* unmanaged[Cdecl]<int, byte*, int, MovieStatus*, byte*, int, int> MovieOpenSlot;
+    public delegate* unmanaged[Cdecl]<int, int, double, void> MovieControlSlot;
+    public delegate* unmanaged[Cdecl]<int, MovieStatus*, int> MovieStatusSlot;
     public delegate* unmanaged[Cdecl]<int, byte*, int, void> ShaderCreate;
     public delegate* unmanaged[Cdecl]<int, void> ShaderRelease;
     public delegate* unmanaged[Cdecl]<byte*, int, int*, int*, int*, int> WebpInfo;
     public delegate* unmanaged[Cdecl]<byte*, int, int, byte*, long, int*, int> WebpDecode;
+    /// <summary>The lowest avatar level (0 to 2) the host asks SteamAvatar for.</summary>
+    public uint AvatarMinLevel;
 }
 
 internal enum Op : ushort

@@ -50,9 +50,9 @@ public static unsafe partial class Exports
     {
         // Both checks matter: the version guards the layout's meaning, and the size guards against
         // reading past a shorter table the native side handed over.
-        if (api.Version != 25 || api.Size < sizeof(NativeApi))
+        if (api.Version != 26 || api.Size < sizeof(NativeApi))
         {
-            throw new InvalidOperationException("native API mismatch (managed expects v25)");
+            throw new InvalidOperationException("native API mismatch (managed expects v26)");
         }
 
         // Stored before anything else is wired, because the log sink, clipboard and the image and

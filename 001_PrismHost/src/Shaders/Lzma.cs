@@ -353,6 +353,7 @@ internal static partial class Lzma
                         else if (this.Bit(this._isRepG2 + state) == 0)
                         {
                             distance = reps2;
+                            reps2 = reps1;
                         }
                         else
                         {
@@ -360,9 +361,9 @@ internal static partial class Lzma
                             // complete the move-to-front.
                             distance = reps3;
                             reps3 = reps2;
+                            reps2 = reps1;
                         }
 
-                        reps2 = reps1;
                         reps1 = reps0;
                         reps0 = distance;
                     }

@@ -18,7 +18,7 @@ internal sealed class ShaderLibrary
     public const int MaxNameLength = 128;
 
     /// <summary>Reads a file from a search path ("GAME"); null when it is missing.</summary>
-    public Func<string, string, byte[]>? ReadFile { get; init; }
+    public Func<string, string, byte[]?>? ReadFile { get; init; }
     /// <summary>
     /// Called with a fresh handle and the shader bytecode. Handles start at 1, so 0 can mean "no
     /// program".

@@ -91,7 +91,7 @@ internal static class VcsFile
         if (begin < 0) { error = $"the file has no static combo {staticCombo}"; return null; }
         // Offsets must lie after the directory and duplicate count and span at least one 4-byte
         // size word; e.g. begin 100, end 104 holds just an End marker.
-        if (begin < dupStart || end > file.Length || end < begin + 4) { error = "corrupt shader file (combo offsets)"; return null; }
+        if (begin < dupStart + 4 || end > file.Length || end < begin + 4) { error = "corrupt shader file (combo offsets)"; return null; }
 
         for (int p = begin; p + 4 <= end;)
         {

@@ -400,7 +400,7 @@ public sealed class FontLibrary : IDisposable
 
     private static unsafe void SetWeight(Font font, int weight)
     {
-        Variation axis = new() { Tag = HarfBuzzNative.Tag("wght"), Value = weight };
+        HarfBuzzNative.Variation axis = new() { Tag = HarfBuzzNative.Tag("wght"), Value = weight };
         hb_font_set_variations(font.Handle, &axis, 1);
     }
 

@@ -1,9 +1,0 @@
-// Stand-in for the Prism UI engine: a plain skeleton, to be filled in.
-using System.Numerics;
-
-namespace Prism.UI;
-
-public class DeferredStyle
-{
-    public string Property { get; set; }
-}
