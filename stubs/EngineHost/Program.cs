@@ -16,7 +16,7 @@ public static class Program
             .CreatePanel(4, 1, "TextEntry").SetProperty(4, "placeholder", "Name");
         Print("UI", Calls.Frame(ui.ToArray(), time: 0));
 
-        // A click in the middle of the button, then typing into the entry.
+        // A click in the middle of the button, then typing into the entry. Queries: 2 bounds, 3 value, 4 focused.
         float[] b = Array.ConvertAll((Calls.Query(2, 3) ?? "0 0 0 0").Split(' '), s => float.Parse(s, System.Globalization.CultureInfo.InvariantCulture));
         (int x, int y) = ((int) (b[0] + b[2] / 2), (int) (b[1] + b[3] / 2));
         Print("click", Calls.Frame([], [Inputs.Cursor(x, y), Inputs.Button(0, true), Inputs.Button(0, false)], time: 0.1));

@@ -230,7 +230,7 @@ internal sealed class ImageLibrary
             return OpenMovie(path);
         byte[]? bytes = InputGlyphs.GlyphOfUrl(path) is { } glyph ? InputGlyphs.Read(glyph)
             : path.StartsWith(InputGlyphs.Scheme, StringComparison.OrdinalIgnoreCase) ? null
-            : _registered.GetValueOrDefault(path) ?? ReadFile?.Invoke("GAME", path.TrimStart('/'));
+            : _registered.GetValueOrDefault(path) ?? ReadFile?.Invoke("GAME", (path.StartsWith("game://", StringComparison.OrdinalIgnoreCase) ? path[7..] : path).TrimStart('/'));
         return bytes is null ? null : Decode(bytes);
     }
 

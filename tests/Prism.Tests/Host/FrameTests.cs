@@ -35,6 +35,7 @@ public class FrameTests
     [Fact]
     public void CommandsBuildAUi_QuadsFollowItsStylesAndText()
     {
+        Engine.Textures.Remove(GradientAtlas.Handle);
         var frame = Start(new Commands().CreateRoot(1)
             .CreatePanel(2, 1, "Label").SetText(2, "Hi").SetStyle(2, "color", "#00ff00")
             .CreatePanel(3, 1, "Button").SetText(3, "Go")
@@ -108,6 +109,23 @@ public class FrameTests
             .AddStyleSheetText(1, "b.css", ".b { width: 10px; height: 10px; background-color: #00ff00; }")
             .RegisterStyles("frame/c.css", ".c { width: 10px; height: 10px; background-color: #0000ff; }").AddStyleSheet(1, "frame/c.css"));
         Assert.Equal([0xFFFF0000u, 0xFF00FF00u, 0xFF0000FFu], frame.Quads.Select(q => q.Color));
+    }
+
+    [Fact]
+    public void EveryOp_RunsOnRealPanelsWithoutAWarning()
+    {
+        var logged = Engine.Log.Count;
+        var frame = Start(new Commands().CreateRoot(1).SetRootOptions(1, 0, 0).SetRootOrder(1, 2)
+            .CreateRoot(9).SetRootOptions(9, 2, 1).SetWorldOptions(9, 100, 100, 1).SetWorldCursor(9, 1, 1, 1)
+            .CreatePanel(2, 1, "Label").SetText(2, "a").AddClass(2, "x").RemoveClass(2, "x").SetClass(2, "y", true)
+            .SetStyle(2, "color", "red").ClearStyle(2, "color").SetInlineStyle(2, "width: 5px").SetAttribute(2, "title", "t").SetProperty(2, "acceptkeys", "1")
+            .AddStyleSheet(1, "styles/frame.css").AddStyleSheetText(1, "s.css", ".y { }").RegisterStyles("frame/r.css", ".z { }")
+            .CreatePanel(3, 1, "TextEntry").SetValue(3, "v").Focus(3).SetParent(3, 2, 0)
+            .CreatePanel(4, 1, "Panel+paint").SetPaint(4, new byte[20]).RegisterImage("frame/a.png", [1]).RegisterShader("s", "pixshader=x")
+            .SetMaterialImage(0, 0, 0, 0, 0, 0).SetGlyphOverride('a', "Inter").SetEmojiFont("Inter").SetCacheDirectory("frame")
+            .SetOption("animated_avatars", "1").LoadFonts().Remove(4));
+        Assert.True(frame.Result > 0);
+        Assert.DoesNotContain(Engine.Log.Skip(logged), l => l.Text.StartsWith("prism: "));
     }
 
     [Fact]

@@ -119,7 +119,7 @@ public class ImageTests
         Calls.Frame(new Commands().CreateRoot(1).CreatePanel(2, 1, "Panel")
             .SetInlineStyle(2, "width: 32px; height: 32px; background-image: url(material://models/crate)").ToArray());
         int id = Engine.Materials.IndexOf("models/crate") + 1;
-        Assert.Equal($"{id} models/crate 32 32\n", Calls.Query(8, 0) ?? Calls.LastError());
+        Assert.Equal($"{id} models/crate 32 32\n", Calls.Query(8, 0));
         var frame = Calls.Frame(new Commands().SetMaterialImage(id, 77, 64, 64, 32, 32).ToArray());
         Assert.Equal([77], Handles(frame));
     }
@@ -127,13 +127,14 @@ public class ImageTests
     [Fact]
     public void MoviePanelControlsItsMovieAndHearsItsState()
     {
-        var events = Calls.Frame(Panel("intro.webm", "Movie").SetProperty(2, "loop", "true").SetProperty(2, "playing", "true").ToArray()).Events;
-        var (id, movie) = Assert.Single(Engine.Movies);
-        Assert.Equal((1, 1u), (movie.State, movie.Loops));
-        Assert.Equal([id], Handles(Calls.Frame([])));
+        var events = Calls.Frame(Panel("intro.webm", "Movie").SetProperty(2, "loop", "true").SetProperty(2, "volume", "0.5")
+            .SetProperty(2, "playing", "true").ToArray()).Events;
+        int id = Assert.Single(Handles(Calls.Frame([])));
+        Assert.Equal((1, 1u), (Engine.Movies[id].State, Engine.Movies[id].Loops));
+        Assert.Contains((id, MovieOp.Volume, 0.5), Engine.MovieControls);
         events.AddRange(Calls.Frame(new Commands().SetProperty(2, "playing", "false").ToArray()).Events);
         events.AddRange(Calls.Frame([]).Events);
-        Assert.Equal(["onplay", "onpause"], events.Select(e => e.Type));
+        Assert.Equal(["play", "pause"], events.Select(e => e.Type));
     }
 
     [Fact]

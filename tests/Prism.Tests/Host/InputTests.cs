@@ -36,7 +36,7 @@ public class InputTests
     {
         Start(Box(new Commands().CreateRoot(1).SetRootOptions(1, 0, 2), 2, 1, "Button", "left: 10px; top: 10px; width: 50px; height: 20px"));
         var r = Send(Click(40, 30));
-        Assert.Equal(["mouseenter", "mousedown", "mouseup", "click"], Types(r, 2));
+        Assert.Equal(["mouseenter", "focus", "mousedown", "mouseup", "click"], Types(r, 2));
         var click = Only(r, "click");
         Assert.Equal(("left", 10.0, 5.0), (click.Fields["button"], click.Fields["x"], click.Fields["y"]));
     }
@@ -56,7 +56,7 @@ public class InputTests
         Assert.True(before.Args.OutFlags.HasFlag(FrameOutFlags.WantsKeyboard));
         var r = Send(Key(LShift, true), Key(KeyA, true), Char('A'), Key(KeyA, false), Key(LShift, false));
         var down = r.Events.Where(e => e.Type == "keydown").ToList();
-        Assert.Equal([(double)LShift, KeyA], down.Select(e => e.Fields["key"]));
+        Assert.Equal([(double)LShift, (double)KeyA], down.Select(e => e.Fields["key"]));
         Assert.Equal((true, false, false), (down[1].Fields["shift"], down[1].Fields["ctrl"], down[1].Fields["alt"]));
         Assert.Equal(2, r.Events.Count(e => e.Type == "keyup"));
         Assert.Equal("A", Only(r, "change").Fields["value"]);
