@@ -175,4 +175,90 @@ public class InputTests
         Assert.Equal((20.0, 30.0), (web[^3].Fields["x"], web[^3].Fields["y"]));
         Assert.Equal((double)KeyA, web[^1].Fields["key"]);
     }
+
+    [Theory]
+    [InlineData(0, InputFlags.CursorVisible | InputFlags.MouseAllowed, uint.MaxValue, 0, true)]
+    [InlineData(0, InputFlags.MouseAllowed, uint.MaxValue, 0, false)]          // no cursor showing
+    [InlineData(0, InputFlags.CursorVisible, uint.MaxValue, 0, false)]         // the mouse isn't allowed on the HUD
+    [InlineData(0, InputFlags.CursorVisible | InputFlags.MouseAllowed, uint.MaxValue, MouseButtonKind.UseKey, false)]
+    [InlineData(1, InputFlags.CursorVisible, 1u, 0, true)]                     // the pinned popup needs no MouseAllowed
+    [InlineData(1, InputFlags.CursorVisible | InputFlags.MouseAllowed, 7u, 0, false)]
+    public void AScreenRootMayTakeTheMouse(byte layer, InputFlags flags, uint mouseRoot, int kind, bool clicks)
+    {
+        Start(Hud(2, "Button", "width: 50px; height: 50px").SetRootOptions(1, layer, 1));
+        var r = Calls.Frame([], Click(10, 10, kind), flags: flags, mouseRoot: mouseRoot);
+        Assert.Equal(clicks, Types(r, 2).Contains("click"));
+    }
+
+    [Theory]
+    [InlineData(1, 0, true)]                                                   // hover mode: ordinary clicks
+    [InlineData(1, MouseButtonKind.UseKey, false)]
+    [InlineData(2, 0, false)]                                                  // click mode: only the use key
+    public void AWorldRootTakesClicksByItsCursorMode(byte mode, int kind, bool clicks)
+    {
+        var c = new Commands().CreateRoot(1).SetRootOptions(1, 2, 1).SetWorldCursor(1, 10, 10, mode);
+        Start(Box(c, 2, 1, "Button", "width: 50px; height: 50px"));
+        Assert.Equal(clicks, Types(Send(Click(500, 500, kind)), 2).Contains("click"));
+    }
+
+    [Theory]
+    [InlineData(0, true, InputFlags.CursorVisible, uint.MaxValue, 0u)]          // keyboard not allowed
+    [InlineData(3, true, Calls.AllInput, uint.MaxValue, 0u)]                   // overlays never take keys
+    [InlineData(1, true, Calls.AllInput, uint.MaxValue, 2u)]
+    [InlineData(1, true, Calls.AllInput, 0u, 0u)]                              // a popup needs the key root to be open or its own
+    [InlineData(1, true, InputFlags.CursorVisible, 1u, 2u)]                    // the pinned popup needs no KeyboardAllowed
+    [InlineData(1, false, Calls.AllInput, uint.MaxValue, 1u)]                  // a showing popup takes keys with nothing focused
+    [InlineData(1, false, Calls.AllInput, 0u, 0u)]
+    public void KeysGoToTheKeyRoot(byte layer, bool focus, InputFlags flags, uint keyRoot, uint panel)
+    {
+        var c = Hud(2, "TextEntry", "width: 50px; height: 20px").SetRootOptions(1, layer, 1);
+        Start(focus ? c.Focus(2) : c);
+        var r = Calls.Frame([], [Key(KeyA, true)], flags: flags, keyRoot: keyRoot);
+        Assert.Equal(panel == 0 ? [] : [panel], r.Events.Where(e => e.Type == "keydown").Select(e => e.Panel));
+    }
+
+    [Theory]
+    [InlineData(0x41, "A")]
+    [InlineData(0x1F, null)]
+    [InlineData(0x7F, null)]
+    [InlineData(0xD800, "\uFFFD")]
+    [InlineData(0x1F600, "\U0001F600")]
+    [InlineData(0x110000, "\U0010FFFF")]
+    public void CharactersAreSanitised(int codepoint, string? value)
+    {
+        Start(Hud(2, "TextEntry", "width: 50px; height: 20px").Focus(2));
+        Assert.Equal(value, Send(Char(codepoint)).Events.SingleOrDefault(e => e.Type == "change")?.Fields["value"]);
+    }
+
+    [Theory]
+    [InlineData(1, UiKey.D0)]
+    [InlineData(10, UiKey.D9)]
+    [InlineData(11, UiKey.A)]
+    [InlineData(36, UiKey.Z)]
+    [InlineData(51, UiKey.Enter)]
+    [InlineData(57, UiKey.GraveAccent)]
+    [InlineData(95, UiKey.F4)]
+    [InlineData(103, UiKey.F12)]
+    [InlineData(84, UiKey.Control)]
+    [InlineData(0, UiKey.Unknown)]
+    public void SourceKeysMapTheEnginesCodes(int code, UiKey key) => Assert.Equal(key, SourceKeys.ToUiKey(code));
+
+    [Theory]
+    [InlineData(80, KeyModifiers.Shift)]
+    [InlineData(83, KeyModifiers.Control)]
+    [InlineData(82, KeyModifiers.Alt)]
+    [InlineData(11, KeyModifiers.None)]
+    public void SourceKeysModifiers(int code, KeyModifiers modifier) => Assert.Equal(modifier, SourceKeys.ModifierOf(code));
+
+    [Fact]
+    public void EventsWaitForABufferWithRoom()
+    {
+        Start(Hud(2, "Button", "width: 50px; height: 50px"));
+        var small = Calls.Frame([], Click(10, 10), eventCapacity: 16);
+        Assert.Equal(0, small.Args.EventBytes);
+        Assert.True(small.Args.EventsNeeded > 16);
+        var next = Send();
+        Assert.Equal(small.Args.EventsNeeded, next.Args.EventBytes);
+        Assert.Contains("click", Types(next, 2));
+    }
 }
