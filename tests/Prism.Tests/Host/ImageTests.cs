@@ -7,15 +7,18 @@ using Prism.Tests.Text;
 namespace Prism.Tests.Host;
 
 [Collection("Exports")]
-public class ImageTests
+public class ImageTests : IDisposable
 {
     internal static readonly string Folder = Path.Combine(TextData.Root, "tests", "Prism.Tests", "Data", "Images");
+    readonly string _gameFolder = Engine.GameFolder;
 
     public ImageTests()
     {
         Engine.GameFolder = Folder;
         Calls.Initialize(Engine.Api());
     }
+
+    public void Dispose() => Engine.GameFolder = _gameFolder;
 
     /// <summary>A root holding panel 2 of <paramref name="type"/>, 32 px square with its image stretched over it, showing <paramref name="src"/>.</summary>
     static Commands Panel(string src, string type = "Image", string property = "src") => new Commands().CreateRoot(1).CreatePanel(2, 1, type)

@@ -50,6 +50,14 @@ public class InputTests
     }
 
     [Fact]
+    public void TheWheelGoesToTheHoveredPanel()
+    {
+        Start(Hud(2, "Panel", "width: 50px; height: 50px"));
+        var wheel = Only(Send(Cursor(10, 10), Wheel(-2)), "wheel");
+        Assert.Equal((2u, -2.0), (wheel.Panel, wheel.Fields["delta"]));
+    }
+
+    [Fact]
     public void TypingIntoAFocusedEntry()
     {
         var before = Start(Hud(2, "TextEntry", "width: 200px; height: 30px").Focus(2));
@@ -61,6 +69,7 @@ public class InputTests
         Assert.Equal(2, r.Events.Count(e => e.Type == "keyup"));
         Assert.Equal("A", Only(r, "change").Fields["value"]);
         Assert.True(r.Args.CaretX > before.Args.CaretX && r.Args.CaretHeight > 0);
+        Assert.True(Calls.Frame([], composition: "ka", compositionCaret: 2).Args.CaretX > r.Args.CaretX);
         Assert.Equal("A", Only(Send(Key(Enter, true)), "submit").Fields["value"]);
         Assert.False(Calls.Frame(new Commands().Focus(0).ToArray()).Args.OutFlags.HasFlag(FrameOutFlags.WantsKeyboard));
     }
@@ -227,7 +236,7 @@ public class InputTests
     public void CharactersAreSanitised(int codepoint, string? value)
     {
         Start(Hud(2, "TextEntry", "width: 50px; height: 20px").Focus(2));
-        Assert.Equal(value, Send(Char(codepoint)).Events.SingleOrDefault(e => e.Type == "change")?.Fields["value"]);
+        Assert.Equal(value, Send(Char(codepoint)).Events.LastOrDefault(e => e.Type == "change")?.Fields["value"]);
     }
 
     [Theory]
