@@ -1189,7 +1189,9 @@ internal sealed partial class Session : IDisposable
             case QueryKind.InspectHighlight:
                 return InspectHighlight(handle);
             case QueryKind.InspectEdit:
-                return InspectEdit(handle, argument);
+                // A field missing or of the wrong kind is an error to answer too, not a failed query.
+                try { return InspectEdit(handle, argument); }
+                catch (Exception e) when (e is InvalidOperationException or KeyNotFoundException or FormatException) { return "error: " + e.Message; }
             default:
                 return null;
         }

@@ -45,8 +45,12 @@ public class InputTests
     public void HoverGivesMouseEnterAndLeave()
     {
         Start(Hud(2, "Panel", "width: 50px; height: 50px"));
-        Assert.Equal(["mouseenter"], Types(Send(Cursor(10, 10)), 2));
-        Assert.Equal(["mouseleave"], Types(Send(Cursor(100, 100)), 2));
+        var over = Send(Cursor(10, 10));
+        Assert.Equal(["mouseenter"], Types(over, 2));
+        Assert.True(over.Args.OutFlags.HasFlag(FrameOutFlags.WantsMouse));
+        var off = Send(Cursor(100, 100));
+        Assert.Equal(["mouseleave"], Types(off, 2));
+        Assert.False(off.Args.OutFlags.HasFlag(FrameOutFlags.WantsMouse));
     }
 
     [Fact]
@@ -163,6 +167,7 @@ public class InputTests
         Start(Box(c, 6, 5, "Panel", "width: 10px; height: 10px"));
         var r = Calls.Frame([], [Key(KeyA, true)], keyRoot: 5);
         Assert.Equal([5u], r.Events.Where(e => e.Type == "keydown").Select(e => e.Panel));
+        Assert.True(r.Args.OutFlags.HasFlag(FrameOutFlags.PopupActive));
     }
 
     [Fact]

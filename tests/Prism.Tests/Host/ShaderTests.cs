@@ -92,7 +92,7 @@ public class ShaderTests : IDisposable
     public void Vcs_FindsCombos(int staticCombo, int dynamicCombo, string expected)
     {
         var code = VcsFile.Bytecode(File.ReadAllBytes(Data("combos.vcs")), out string error, out _, staticCombo, dynamicCombo);
-        Assert.Equal(expected, code is null ? error[(error.Length - expected.Length)..] : VcsFile.Model(code));
+        Assert.EndsWith(expected, code is null ? error : VcsFile.Model(code));
     }
 
     // combos.vcs: version at 0, directory entries at 20, combo 0's offset at 32, duplicate count at 52; combo 0 at 80
@@ -171,7 +171,7 @@ public class ShaderTests : IDisposable
     [InlineData("s { p {{{{{{{{{{{{{{{{{{{{{{{{{{{{{{{{{ }}}}}}}}}}}}}}}}}}}}}}}}}}}}}}}}} }", "nests too deep")] // 33 blocks below s
     [InlineData("s { p {{{{{{{{{{{{{{{{{{{{{{{{{{{{{{{{ }}}}}}}}}}}}}}}}}}}}}}}}}}}}}}}} }", "")]
     [InlineData("s { $a 1 }", "larger than 64 KB")] // padded past the limit
-    public void Vmt_RejectsMalformedFiles(string text, string error)
+    public void Vmt_ChecksStructureAndLimits(string text, string error)
     {
         if (error.StartsWith("larger")) text = text.PadRight(VmtFile.MaxBytes + 1);
         var material = VmtFile.Parse(System.Text.Encoding.UTF8.GetBytes(text), out string reason);
