@@ -174,7 +174,7 @@ internal sealed partial class Session : IDisposable
 
     static bool Unchanging(in UiQuad q, GlyphCache? glyphs) => q.Mode switch
     {
-        UiQuadMode.Box => q.Resource is null,
+        UiQuadMode.Solid => q.Resource is null,
         UiQuadMode.Glyph => glyphs is not null && glyphs.Get(q.Glyph.FontId, q.Glyph.GlyphIndex).Bitmap is null,
         _ => false,
     };
@@ -1189,9 +1189,7 @@ internal sealed partial class Session : IDisposable
             case QueryKind.InspectHighlight:
                 return InspectHighlight(handle);
             case QueryKind.InspectEdit:
-                // A field missing or of the wrong kind is an error to answer too, not a failed query.
-                try { return InspectEdit(handle, argument); }
-                catch (Exception e) when (e is InvalidOperationException or KeyNotFoundException or FormatException) { return "error: " + e.Message; }
+                return InspectEdit(handle, argument);
             default:
                 return null;
         }

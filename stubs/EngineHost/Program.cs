@@ -13,7 +13,9 @@ public static class Program
         var ui = new Commands().CreateRoot(1).SetRootOptions(1, 0, 1f).SetStyle(1, "flex-direction", "column")
             .CreatePanel(2, 1, "Label").SetText(2, "Hello, Prism")
             .CreatePanel(3, 1, "Button").SetText(3, "Play")
-            .CreatePanel(4, 1, "TextEntry").SetProperty(4, "placeholder", "Name");
+            .CreatePanel(4, 1, "TextEntry").SetProperty(4, "placeholder", "Name")
+            .CreatePanel(5, 1, "Panel").SetInlineStyle(5, "width: 200px; height: 60px; background-color: #3050a0; border: 2px solid white; border-radius: 8px; box-shadow: 0 4px 8px black")
+            .CreatePanel(6, 1, "Panel").SetInlineStyle(6, "width: 200px; height: 20px; background-image: linear-gradient(to right, red, blue)");
         Print("UI", Calls.Frame(ui.ToArray(), time: 0));
 
         // A click in the middle of the button, then typing into the entry. Queries: 2 bounds, 3 value, 4 focused.
@@ -43,7 +45,7 @@ public static class Program
     {
         Console.WriteLine($"Frame ({step}): {frame.Result}, {frame.Quads.Length} quads, {frame.Args.GlyphQuads} glyph quads, {Engine.Textures.Count} textures, {Engine.GlyphUploads.Count} glyph uploads");
         foreach (var range in frame.Ranges) Console.WriteLine($"  root {range.Id}: quads {range.First}..{range.First + range.Count - 1}, {range.Flags}");
-        foreach (var quad in frame.Quads.Take(4)) Console.WriteLine($"  quad {quad.Rect} mode {quad.Xform1.Z} colour {quad.Color:X8}");
+        foreach (var quad in frame.Quads.DistinctBy(q => q.Xform1.Z)) Console.WriteLine($"  quad {quad.Rect} mode {quad.Xform1.Z} colour {quad.Color:X8}");
         foreach (var e in frame.Events) Console.WriteLine($"  event {e}");
     }
 }

@@ -83,7 +83,7 @@ public class InputTests
     {
         Start(Box(Hud(2, "TextEntry", "width: 100px; height: 20px"), 3, 1, "TextEntry", "top: 30px; width: 100px; height: 20px").Focus(2));
         var r = Send(Key(Tab, true), Key(Tab, false));
-        Assert.Equal(["blur"], Types(r, 2).Where(t => t != "keyup"));
+        Assert.Equal(["blur"], Types(r, 2));
         Assert.Contains("focus", Types(r, 3));
         Assert.Equal("3", Calls.Query((int)QueryKind.Focused, 0));
     }

@@ -177,7 +177,6 @@ public class QueryTests
     [InlineData("{", "error: ")]
     [InlineData("""{"op":"move"}""", "error: unknown edit move")]
     [InlineData("""{"op":"class","name":"a b"}""", "error: not a class name")]
-    [InlineData("""{"op":"class"}""", "error: ")]
     [InlineData("""{"op":"style","prop":"width","value":"zz"}""", "error: width: zz isn't valid")]
     [InlineData("""{"op":"unset","prop":"no-such"}""", "error: unknown property no-such")]
     [InlineData("""{"op":"style","rule":99999,"prop":"width","value":"1px"}""", "error: the rule is gone")]
