@@ -15,14 +15,17 @@ public static class Program
             .CreatePanel(3, 1, "Button").SetText(3, "Play")
             .CreatePanel(4, 1, "TextEntry").SetProperty(4, "placeholder", "Name")
             .CreatePanel(5, 1, "Panel").SetInlineStyle(5, "width: 200px; height: 60px; background-color: #3050a0; border: 2px solid white; border-radius: 8px; box-shadow: 0 4px 8px black")
-            .CreatePanel(6, 1, "Panel").SetInlineStyle(6, "width: 200px; height: 20px; background-image: linear-gradient(to right, red, blue)");
+            .CreatePanel(6, 1, "Panel").SetInlineStyle(6, "width: 200px; height: 20px; background-image: linear-gradient(to right, red, blue)")
+            .CreatePanel(7, 1, "InputGlyph").SetProperty(7, "key", "A");
         Print("UI", Calls.Frame(ui.ToArray(), time: 0));
 
         // A click in the middle of the button, then typing into the entry. Queries: 2 bounds, 3 value, 4 focused.
         float[] b = Array.ConvertAll((Calls.Query(2, 3) ?? "0 0 0 0").Split(' '), s => float.Parse(s, System.Globalization.CultureInfo.InvariantCulture));
         (int x, int y) = ((int) (b[0] + b[2] / 2), (int) (b[1] + b[3] / 2));
         Print("click", Calls.Frame([], [Inputs.Cursor(x, y), Inputs.Button(0, true), Inputs.Button(0, false)], time: 0.1));
-        Print("typing", Calls.Frame(new Commands().Focus(4).ToArray(), [.. "Ada".Select(c => Inputs.Char(c))], time: 0.2));
+        // Key codes are the engine's: 11 is A, 64 is Enter.
+        Print("typing", Calls.Frame(new Commands().Focus(4).ToArray(),
+            [Inputs.Key(11, true), Inputs.Char('A'), Inputs.Key(11, false), .. "da".Select(c => Inputs.Char(c)), Inputs.Key(64, true)], time: 0.2));
         Console.WriteLine($"Query: button bounds {string.Join(" ", b)}; entry value \"{Calls.Query(3, 4)}\"; focused {Calls.Query(4, 0)}");
 
         const string Markup = """
