@@ -108,6 +108,14 @@ internal sealed class ImageLibrary
             texture.RasterHeight = h;
             if (RasterSvg(texture.Svg, w, h) is { } bgra) Upload?.Invoke(texture.Handle, w, h, bgra);
         }
+        // A movie the library manages plays while it is drawn and pauses a second after it stops being drawn.
+        foreach (var texture in _loaded.Values)
+        {
+            if (texture is not NativeMovie { AutoManaged: true } movie || movie.AutoPlaying == movie.SecondsSinceDrawn < 1) continue;
+            movie.AutoPlaying = !movie.AutoPlaying;
+            if (movie.AutoPlaying) movie.Play();
+            else movie.Pause();
+        }
         lock (_glyphUploads)
         {
             foreach (var (texture, bgra, w, h, generation) in _glyphUploads)
@@ -304,7 +312,8 @@ internal sealed class ImageLibrary
         int id = _nextHandle++;
         _movieNames[id] = path.TrimStart('/');
         var (status, error) = MovieOpen(id, _registered.GetValueOrDefault(path) ?? []);
-        if (status is { } s) return new NativeMovie(id, s.Width, s.Height, this);
+        // A movie a Movie panel loads is played by it; one drawn as a plain image the library plays itself.
+        if (status is { } s) return new NativeMovie(id, s.Width, s.Height, this) { AutoManaged = Panel.PaintingNow is not Movie };
         _movieNames.Remove(id);
         Log.Warning($"movie {path}: {error}");
         return null;

@@ -141,6 +141,16 @@ public class ImageTests : IDisposable
     }
 
     [Fact]
+    public void MovieDrawnAsAnImagePlaysWhileItIsDrawn()
+    {
+        int before = Engine.MovieControls.Count;
+        Calls.Frame(Panel("intro.webm").ToArray());
+        int id = Assert.Single(Handles(Calls.Frame([])));
+        Calls.Frame([]);
+        Assert.Equal([(id, MovieOp.Play, 0.0)], Engine.MovieControls[before..]);
+    }
+
+    [Fact]
     public void ColourGlyphBitmapsBecomeTextures()
     {
         var game = Directory.CreateTempSubdirectory().FullName;
