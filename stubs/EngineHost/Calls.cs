@@ -23,7 +23,7 @@ public static class Inputs
     /// <summary>Kind 0 a press or release, 1 a double click, 2 a use-key click for world roots.</summary>
     public static InputRecord Button(int button, bool down, int kind = 0) => new() { Kind = 2, Code = (ushort) button, A = down ? 1 : 0, B = kind };
     public static InputRecord Wheel(int delta) => new() { Kind = 3, A = delta };
-    public static InputRecord Key(int code, bool down, bool repeat = false) => new() { Kind = 4, Code = (ushort) code, A = down ? 1 : 0, B = repeat ? 1 : 0 };
+    public static InputRecord Key(int code, bool down) => new() { Kind = 4, Code = (ushort) code, A = down ? 1 : 0 };
     public static InputRecord Char(int codepoint) => new() { Kind = 5, A = codepoint };
 }
 
@@ -38,15 +38,15 @@ public static unsafe class Calls
         return initialize(&api);
     }
 
-    public static FrameResult Frame(byte[] commands, InputRecord[]? inputs = null, int width = 1920, int height = 1080, double time = 0,
+    public static FrameResult Frame(byte[] commands, InputRecord[]? inputs = null, double time = 0,
         InputFlags flags = AllInput, uint mouseRoot = uint.MaxValue, uint keyRoot = uint.MaxValue, string? composition = null, int compositionCaret = 0,
-        int quadCapacity = 16384, int eventCapacity = 65536, int rangeCapacity = 64)
+        int quadCapacity = 16384, int eventCapacity = 65536)
     {
         delegate* unmanaged[Cdecl]<FrameArgs*, int> frame = &Exports.Frame;
         inputs ??= [];
         var quads = new QuadInstance[quadCapacity];
         var events = new byte[eventCapacity];
-        var ranges = new RootRange[rangeCapacity];
+        var ranges = new RootRange[64];
         fixed (byte* c = commands)
         fixed (InputRecord* i = inputs)
         fixed (QuadInstance* q = quads)
@@ -58,16 +58,16 @@ public static unsafe class Calls
             {
                 Size = (uint) sizeof(FrameArgs),
                 Commands = c, CommandBytes = commands.Length,
-                ScreenWidth = width, ScreenHeight = height, Time = time,
+                ScreenWidth = 1920, ScreenHeight = 1080, Time = time,
                 Inputs = i, InputCount = inputs.Length, InputFlags = flags,
                 Events = e, EventCapacity = eventCapacity,
                 Quads = q, QuadCapacity = quadCapacity,
-                Ranges = r, RangeCapacity = rangeCapacity,
+                Ranges = r, RangeCapacity = ranges.Length,
                 Composition = (ushort*) text, CompositionLength = composition?.Length ?? 0, CompositionCaret = compositionCaret,
                 MouseRoot = mouseRoot, KeyRoot = keyRoot,
             };
             int result = frame(&args);
-            return new FrameResult(result, quads[..Math.Clamp(args.QuadCount, 0, quadCapacity)], ranges[..Math.Clamp(args.RangeCount, 0, rangeCapacity)],
+            return new FrameResult(result, quads[..Math.Clamp(args.QuadCount, 0, quadCapacity)], ranges[..Math.Clamp(args.RangeCount, 0, ranges.Length)],
                 Decode(events.AsSpan(0, Math.Clamp(args.EventBytes, 0, eventCapacity))), args);
         }
     }

@@ -24,11 +24,9 @@ public class Button : Panel
 /// <summary>A panel that takes typed text: what the engine's text input (IME) and caret need of it.</summary>
 public interface ITextInput
 {
-    string? Value { get; }
     /// <summary>The text being composed, shown at the caret until it is committed.</summary>
     string? Composition { get; set; }
     int CompositionCaret { get; set; }
-    int CaretIndex { get; }
     /// <summary>The caret in screen pixels.</summary>
     UiRect CaretRect { get; }
 }

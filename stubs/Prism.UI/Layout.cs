@@ -27,9 +27,6 @@ public partial class Panel
         set => _scrollOffset = Vector2.Max(value, Vector2.Zero);
     }
 
-    /// <summary>The size of the content (children and text) in pixels, from the last layout.</summary>
-    public Vector2 ScrollSize { get; private set; }
-
     /// <summary>Font size, text spec and the box edges that don't depend on a containing block, top down.</summary>
     internal void PrepareLayout(RootPanel root, float parentFontPx)
     {
@@ -134,7 +131,6 @@ public partial class Panel
         var origin = new Vector2(content.X, content.Y) - (scrolls ? _scrollOffset : Vector2.Zero);
         var size = LayoutChildren(content.Width, content.Height, origin, pass, place: true);
         if (LaidOutText is { } text) size = Vector2.Max(size, new(text.Width, text.Height));
-        ScrollSize = size;
         if (scrolls)
         {
             var clamped = Vector2.Clamp(_scrollOffset, Vector2.Zero, Vector2.Max(Vector2.Zero, size - new Vector2(content.Width, content.Height)));
@@ -184,8 +180,7 @@ public partial class Panel
             mainMargin[i] = row ? m.Left + m.Right : m.Top + m.Bottom;
             crossMargin[i] = row ? m.Top + m.Bottom : m.Left + m.Right;
             float w = c.Px(StyleProperty.Width, innerW), h = c.Px(StyleProperty.Height, innerH);
-            float basis = c.Px(StyleProperty.FlexBasis, mainAvail);
-            if (float.IsNaN(basis)) basis = row ? w : h;
+            float basis = row ? w : h;
             if (float.IsNaN(basis))
             {
                 float crossSize = row ? h : w;

@@ -15,10 +15,7 @@ public interface IUiMoviePlayer
     float Volume { set; }
     bool Muted { set; }
     MovieState State { get; }
-    double Position { get; }
-    double Duration { get; }
     int Ended { get; }
-    int Sound { get; }
 }
 
 public enum MovieState { Stopped, Playing, Paused }

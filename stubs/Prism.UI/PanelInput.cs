@@ -81,8 +81,7 @@ public partial class Panel
         if (!inside && s.GetEnumValue(StyleProperty.Overflow, 0) != (int)Overflow.Visible) return null;
         for (var i = Children.Count - 1; i >= 0; i--)
             if (Children[i].Hit(point) is { } hit) return hit;
-        return inside && s.GetEnumValue(StyleProperty.Visibility, 0) != (int)Visibility.Hidden
-            && s.GetEnumValue(StyleProperty.PointerEvents, 0) != (int)PointerEvents.None ? this : null;
+        return inside && s.GetEnumValue(StyleProperty.Visibility, 0) != (int)Visibility.Hidden ? this : null;
     }
 
     internal static void SetChain(Panel? panel, PseudoClass flag, bool on)

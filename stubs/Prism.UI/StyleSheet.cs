@@ -28,10 +28,9 @@ public sealed class StyleSheet
 {
     static int s_loadOrder;
 
-    public string FileName { get; }
     public IReadOnlyList<StyleBlock> Nodes { get; }
 
-    StyleSheet(string fileName, List<StyleBlock> nodes) { FileName = fileName; Nodes = nodes; }
+    StyleSheet(List<StyleBlock> nodes) { Nodes = nodes; }
 
     /// <summary>Reads rules "selectors { declarations }"; comments, at-rules and rules without a valid selector are skipped.</summary>
     public static StyleSheet Parse(string text, string fileName)
@@ -57,7 +56,7 @@ public sealed class StyleSheet
             block.Styles.SetInline(body);
             nodes.Add(block);
         }
-        return new StyleSheet(fileName, nodes);
+        return new StyleSheet(nodes);
     }
 
     static int MatchingBrace(string text, int open)
@@ -196,14 +195,8 @@ internal sealed class Selector
 
 public static class StyleSheetParser
 {
-    static readonly Dictionary<string, string> s_aliases = new()
-    {
-        ["grid-gap"] = "gap", ["-webkit-backdrop-filter"] = "backdrop-filter", ["-webkit-mask-image"] = "mask-image",
-        ["background-colour"] = "background-color", ["colour"] = "color",
-    };
-
-    /// <summary>The property an alias stands for (a lower-case name), or the name itself.</summary>
-    public static string GetPropertyFromAlias(string property) => s_aliases.GetValueOrDefault(property, property);
+    /// <summary>The property an alias stands for: the stand-in knows no aliases, so the name itself.</summary>
+    public static string GetPropertyFromAlias(string property) => property;
 }
 
 public static class StyleSheetLibrary

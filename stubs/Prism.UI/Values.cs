@@ -223,15 +223,9 @@ public sealed class TransformList
             TransformOp? op = name switch
             {
                 "translate" when args.Length is 1 or 2 => Translate(args[0], args.Length > 1 ? args[1] : "0"),
-                "translatex" when args.Length == 1 => Translate(args[0], "0"),
-                "translatey" when args.Length == 1 => Translate("0", args[0]),
                 "scale" when args.Length is 1 or 2 => Scale(args[0], args.Length > 1 ? args[1] : args[0]),
-                "scalex" when args.Length == 1 => Scale(args[0], "1"),
-                "scaley" when args.Length == 1 => Scale("1", args[0]),
                 "rotate" when args.Length == 1 && Css.TryAngle(args[0], out var a) => new TransformOp { Kind = TransformOpKind.Rotate, Angle = a, ScaleX = 1, ScaleY = 1 },
                 "skew" when args.Length is 1 or 2 => Skew(args[0], args.Length > 1 ? args[1] : "0"),
-                "skewx" when args.Length == 1 => Skew(args[0], "0"),
-                "skewy" when args.Length == 1 => Skew("0", args[0]),
                 _ => null,
             };
             if (op is null) return null;
@@ -634,7 +628,7 @@ public enum BlendMode
     Hue, Saturation, Color, Luminosity,
 }
 
-public enum MaskMode { Alpha, Luminance }
+public enum MaskMode { Alpha }
 
 /// <summary>The shader's border style: Solid is 0, what every quad has unless told otherwise.</summary>
 public enum BorderStyle { Solid, Dashed, Dotted, None }
