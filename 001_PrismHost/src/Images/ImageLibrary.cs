@@ -102,19 +102,18 @@ internal sealed class ImageLibrary
     {
         foreach (var texture in _loaded.Values)
         {
+            // A movie the library manages plays while it is drawn and pauses a second after it stops being drawn.
+            if (texture is NativeMovie { AutoManaged: true } movie && movie.AutoPlaying != movie.SecondsSinceDrawn < 1)
+            {
+                movie.AutoPlaying = !movie.AutoPlaying;
+                if (movie.AutoPlaying) movie.Play();
+                else movie.Pause();
+            }
             if (texture?.Svg is null || (texture.WantWidth <= texture.RasterWidth && texture.WantHeight <= texture.RasterHeight)) continue;
             int w = Math.Clamp(Math.Max(texture.WantWidth, texture.RasterWidth), 1, 4096), h = Math.Clamp(Math.Max(texture.WantHeight, texture.RasterHeight), 1, 4096);
             texture.RasterWidth = w;
             texture.RasterHeight = h;
             if (RasterSvg(texture.Svg, w, h) is { } bgra) Upload?.Invoke(texture.Handle, w, h, bgra);
-        }
-        // A movie the library manages plays while it is drawn and pauses a second after it stops being drawn.
-        foreach (var texture in _loaded.Values)
-        {
-            if (texture is not NativeMovie { AutoManaged: true } movie || movie.AutoPlaying == movie.SecondsSinceDrawn < 1) continue;
-            movie.AutoPlaying = !movie.AutoPlaying;
-            if (movie.AutoPlaying) movie.Play();
-            else movie.Pause();
         }
         lock (_glyphUploads)
         {
