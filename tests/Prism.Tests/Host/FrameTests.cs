@@ -203,7 +203,9 @@ public class FrameTests
     [InlineData(false)]
     public void AGlyphOverrideOrTheEmojiFont_ChangesTheFontACharacterIsDrawnWith(bool glyphOverride)
     {
-        Start(new Commands().LoadFonts("resource/fonts/PrismColor.ttf").CreateRoot(1).CreatePanel(2, 1, "Label").SetText(2, "\U0001F600"));
+        var start = Start(new Commands().LoadFonts("resource/fonts/PrismColor.ttf").CreateRoot(1).CreatePanel(2, 1, "Label").SetText(2, "\U0001F600"));
+        // Until then the bundled chain draws it in Twemoji Mozilla's colour layers.
+        Assert.Equal(3, Glyphs(start).Select(q => q.Color).Distinct().Count());
         // The Prism Color face draws it in two coloured layers.
         static bool Layers(FrameResult f) => Glyphs(f).Select(q => q.Color).SequenceEqual([0xFFFF0000u, 0xFF0000FFu]);
         var family = (string name) => glyphOverride ? new Commands().SetGlyphOverride(0x1F600, name) : new Commands().SetEmojiFont(name);
