@@ -22,8 +22,8 @@ public enum MovieState { Stopped, Playing, Paused }
 
 /// <summary>
 /// Shows the movie its "src" names, which it controls through the IUiMoviePlayer the texture is: "autoplay", "loop",
-/// "volume", "muted", and "playing" (true plays, false pauses). When painted it raises "onplay" and "onpause" as the
-/// player's state changes and "onended" when it reports a new end.
+/// "volume", "muted", "playing" (true plays, false pauses) and "seek" (seconds). When painted it raises "onplay" and "onpause" as the
+/// player's state changes and "onended" when it reports a new end. Deleted, it stops its movie.
 /// </summary>
 public class Movie : Panel
 {
@@ -52,6 +52,9 @@ public class Movie : Panel
                 _playing = on;
                 if (on) _player?.Play(); else _player?.Pause();
                 break;
+            case "seek":
+                if (double.TryParse(Convert.ToString(value, CultureInfo.InvariantCulture), NumberStyles.Float, CultureInfo.InvariantCulture, out var seconds)) _player?.Seek(seconds);
+                break;
             default:
                 base.SetProperty(name, value);
                 if (name == "style") Image.Show(this, _src);
@@ -59,11 +62,13 @@ public class Movie : Panel
         }
     }
 
+    protected override void OnDeleted() => _player?.Stop();
+
     protected override void OnPaint(UiDrawList list)
     {
         if (_player is null)
         {
-            if (_src is null || FindRootPanel()?.Textures?.Load(_src) is not IUiMoviePlayer player) return;
+            if (_src is null || FindRootPanel()?.LoadTexture(this, _src) is not IUiMoviePlayer player) return;
             _player = player;
             player.Loop = _loop;
             player.Volume = _volume;

@@ -223,7 +223,7 @@ public partial class Panel
         var repeat = ImageRepeat.NoRepeat;
         switch (s.GetObject<object>(StyleProperty.BackgroundImage))
         {
-            case ImageSource source when root.Textures?.Load(source.Path) is { } texture:
+            case ImageSource source when root.LoadTexture(this, source.Path) is { } texture:
                 resource = texture;
                 imageRect = BackgroundRect(texture, area, scale);
                 repeat = (ImageRepeat)s.GetEnumValue(StyleProperty.BackgroundRepeat, (int)ImageRepeat.Repeat);
@@ -298,7 +298,7 @@ public partial class Panel
         var mask = s.GetObject<object>(StyleProperty.MaskImage);
         var blend = (BlendMode)s.GetEnumValue(StyleProperty.MixBlendMode, 0);
         if (opacity >= 1 && filter is not { Ops.Count: > 0 } && mask is null && blend == BlendMode.Normal) return null;
-        var maskTexture = mask is ImageSource source ? root.Textures?.Load(source.Path) : null;
+        var maskTexture = mask is ImageSource source ? root.LoadTexture(this, source.Path) : null;
         var maskGradient = (mask as Gradient)?.ForScale(root.Scale);
         return new UiLayer
         {

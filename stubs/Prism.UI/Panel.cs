@@ -146,7 +146,7 @@ public partial class Panel
     }
 
     /// <summary>Deletes the panel and its subtree: at once when instant, else it is deleting until its root's next layout
-    /// (there are no outro transitions to wait for).</summary>
+    /// (there are no outro transitions to wait for). The root then unloads the images no live panel of it uses.</summary>
     public void Delete(bool instant)
     {
         if (IsDeleted) return;
@@ -155,16 +155,22 @@ public partial class Panel
             IsDeleting = true;
             return;
         }
+        var root = FindRootPanel();
         Parent?.Detach(this);
         MarkDeleted(this);
+        root?.UnloadUnused();
 
         static void MarkDeleted(Panel p)
         {
             p.IsDeleted = true;
             p.IsDeleting = false;
+            p.OnDeleted();
             foreach (var c in p._children) MarkDeleted(c);
         }
     }
+
+    /// <summary>The panel was deleted, before the images no live panel uses are unloaded.</summary>
+    protected virtual void OnDeleted() { }
 
     void Detach(Panel child)
     {

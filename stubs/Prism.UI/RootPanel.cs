@@ -22,6 +22,28 @@ public partial class RootPanel : Panel
 
     protected virtual void AfterLayout() { }
 
+    // The panels of the tree that loaded each path while painting.
+    readonly Dictionary<string, HashSet<Panel>> _textureUsers = [];
+
+    /// <summary>Loads an image for the panel that paints it, which is noted as one of its users.</summary>
+    internal UiTexture? LoadTexture(Panel panel, string path)
+    {
+        if (!_textureUsers.TryGetValue(path, out var users)) _textureUsers[path] = users = [];
+        users.Add(panel);
+        return Textures?.Load(path);
+    }
+
+    /// <summary>Unloads each image whose users were all deleted.</summary>
+    internal void UnloadUnused()
+    {
+        foreach (var (path, users) in _textureUsers)
+            if (users.RemoveWhere(p => p.IsDeleted) > 0 && users.Count == 0)
+            {
+                _textureUsers.Remove(path);
+                Textures?.Unload(path);
+            }
+    }
+
     /// <summary>Computes the styles that changed and lays the tree out to fill size pixels.</summary>
     public new void Layout(Vector2 size, float screenHeight)
     {

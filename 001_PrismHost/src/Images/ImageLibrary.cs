@@ -67,10 +67,10 @@ internal sealed class ImageLibrary
         }
         catch (Exception ex)
         {
-            Log.Warning($"image {path}: {ex.Message}");
+            Log.Warning($"image {path}: {ex.Message}\n");
             texture = null;
         }
-        if (texture is null) Log.Warning($"image not loaded: {path}");
+        if (texture is null) Log.Warning($"image not loaded: {path}\n");
         // An avatar Steam has not fetched yet is asked for again.
         if (texture is not null || !path.StartsWith("avatar://", StringComparison.OrdinalIgnoreCase)) _loaded[path] = texture;
         return texture;
@@ -224,7 +224,7 @@ internal sealed class ImageLibrary
         }
         catch (Exception ex)
         {
-            Log.Warning($"glyph {bitmap.Glyph} of font {bitmap.FontId}: {ex.Message}");
+            Log.Warning($"glyph {bitmap.Glyph} of font {bitmap.FontId}: {ex.Message}\n");
             return null;
         }
     }
@@ -314,7 +314,7 @@ internal sealed class ImageLibrary
         // A movie a Movie panel loads is played by it; one drawn as a plain image the library plays itself.
         if (status is { } s) return new NativeMovie(id, s.Width, s.Height, this) { AutoManaged = Panel.PaintingNow is not Movie };
         _movieNames.Remove(id);
-        Log.Warning($"movie {path}: {error}");
+        Log.Warning($"movie {path}: {error}\n");
         return null;
     }
 
@@ -334,7 +334,7 @@ internal sealed class ImageLibrary
             }
             catch (Exception ex) when (ex is IOException or UnauthorizedAccessException)
             {
-                Log.Warning($"image cache {file}: {ex.Message}");
+                Log.Warning($"image cache {file}: {ex.Message}\n");
             }
         }
         return bgra;

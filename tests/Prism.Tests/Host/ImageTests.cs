@@ -97,6 +97,21 @@ public class ImageTests : IDisposable
         Assert.Equal(8, Engine.Textures[second].Width);
     }
 
+    [Fact]
+    public void RemovingPanels_ReleasesTheImagesNoOtherPanelOfTheRootDraws()
+    {
+        int[] before = [.. Engine.Textures.Keys];
+        Calls.Frame(Panel("image.png").CreatePanel(3, 1, "Image").SetProperty(3, "src", "image.png")
+            .CreatePanel(4, 1, "Panel").CreatePanel(5, 4, "Image").SetProperty(5, "src", "anim.gif").ToArray());
+        // The PNG is loaded first, then the GIF's two frames.
+        int[] made = [.. NewTextures(before).Order()];
+        int released = Engine.ReleasedTextures.Count;
+        Calls.Frame(new Commands().Remove(2).Remove(4).ToArray());
+        Assert.Equal(made[1..], Engine.ReleasedTextures[released..].Order());
+        Calls.Frame(new Commands().Remove(3).ToArray());
+        Assert.Equal(made, Engine.ReleasedTextures[released..].Order());
+    }
+
     [Theory]
     [InlineData("A", true)]
     [InlineData("NoSuchKey", false)]
@@ -138,6 +153,10 @@ public class ImageTests : IDisposable
         events.AddRange(Calls.Frame(new Commands().SetProperty(2, "playing", "false").ToArray()).Events);
         events.AddRange(Calls.Frame([]).Events);
         Assert.Equal(["play", "pause"], events.Select(e => e.Type));
+        int released = Engine.ReleasedTextures.Count;
+        Calls.Frame(new Commands().SetProperty(2, "seek", "1.5").SetProperty(2, "seek", "soon").Remove(2).ToArray());
+        Assert.Equal([(id, MovieOp.Seek, 1.5), (id, MovieOp.Stop, 0)], Engine.MovieControls[^2..]);
+        Assert.Equal([id], Engine.ReleasedTextures[released..]);
     }
 
     [Fact]
