@@ -305,7 +305,7 @@ public class VirtualList : ScrollPanel
         }
         if (last < 0 || _range == (first, last)) return;
         _range = (first, last);
-        DeferredEvents.Post(this, new RangePanelEvent(first, last));
+        DeferredEvents.Post(this, new RangePanelEvent(first, last + 1));
     }
 }
 

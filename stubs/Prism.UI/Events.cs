@@ -11,7 +11,7 @@ public class PanelEvent(string name, object? value = null)
     public object? Value { get; } = value;
 }
 
-/// <summary>"onrange": the first and last row of a virtual list now showing.</summary>
+/// <summary>"onrange": the first row of a virtual list now showing, and one past the last.</summary>
 public class RangePanelEvent(int first, int last) : PanelEvent("onrange")
 {
     public int First { get; } = first;

@@ -97,7 +97,7 @@ public class ModelPanel : Panel;
 /// A web page the engine draws into the panel's box. Presses, releases, the wheel and moves over it, and keys and characters while
 /// it has the focus, go to Input: mouse positions in pixels from the panel's corner, the button, wheel delta, key or character as data.
 /// </summary>
-public class WebView : Panel
+public class WebView : Panel, ITextInput
 {
     /// <summary>The cursor the page asks for, as a CSS cursor name.</summary>
     public string? PageCursor { get; set; }
@@ -106,6 +106,10 @@ public class WebView : Panel
     public bool WantsTextInput { get; set; }
     /// <summary>Where the page's caret is, in the page's pixels.</summary>
     public (int X, int Y, int Height) PageCaret { get; set; }
+    public string? Composition { get; set; }
+    public int CompositionCaret { get; set; }
+    /// <summary>The page's caret from the panel's corner while the page wants text, else empty.</summary>
+    public UiRect CaretRect => WantsTextInput ? new(Box.Rect.X + PageCaret.X, Box.Rect.Y + PageCaret.Y, 0, PageCaret.Height) : default;
 
     protected override void OnEvent(PanelEvent e)
     {

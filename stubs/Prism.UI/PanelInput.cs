@@ -195,13 +195,19 @@ public partial class RootPanel
         (FocusedPanel ?? this).CreateEvent(new KeyPanelEvent(pressed ? "onkeydown" : "onkeyup", key, Modifiers));
     }
 
-    /// <summary>A typed character, for the focused text entry or web view.</summary>
+    // A high surrogate waiting for its low half.
+    char _high;
+
+    /// <summary>A typed character, for the focused text entry or web view; a high surrogate and the low half that follows go as one.</summary>
     public void ProcessChar(char c)
     {
+        if (char.IsHighSurrogate(c)) { _high = c; return; }
+        var text = _high != 0 && char.IsLowSurrogate(c) ? $"{_high}{c}" : c.ToString();
+        _high = '\0';
         switch (FocusedPanel)
         {
-            case TextEntry entry: entry.Insert(c.ToString()); break;
-            case WebView web: web.Input?.Invoke(WebInputKind.Char, 0, 0, c, c.ToString()); break;
+            case TextEntry entry: entry.Insert(text); break;
+            case WebView web: web.Input?.Invoke(WebInputKind.Char, 0, 0, text.Length == 2 ? char.ConvertToUtf32(text[0], text[1]) : c, text); break;
         }
     }
 }

@@ -125,7 +125,7 @@ public class InputTests
         var c = Hud(2, "VirtualList", "width: 100px; height: 100px; flex-direction: column");
         for (uint i = 0; i < 5; i++) c = c.CreatePanel(10 + i, 2, "Panel").SetInlineStyle(10 + i, "height: 40px; flex-shrink: 0").SetProperty(10 + i, "vindex", $"{i}");
         var range = Only(Start(c), "range");
-        Assert.Equal((2u, 1.0, 2.0), (range.Panel, range.Fields["first"], range.Fields["last"]));
+        Assert.Equal((2u, 1.0, 3.0), (range.Panel, range.Fields["first"], range.Fields["last"]));
     }
 
     [Fact]
@@ -188,6 +188,12 @@ public class InputTests
             web.Where(e => (double)e.Fields["kind"] != (double)WebInputKind.MouseMove).Select(e => e.Fields["kind"]));
         Assert.Equal((20.0, 30.0), (web[^3].Fields["x"], web[^3].Fields["y"]));
         Assert.Equal((double)KeyA, web[^1].Fields["key"]);
+        // A page's text field: its caret comes back from the panel's corner, and a character beyond U+FFFF goes as one.
+        r = Calls.Frame(new Commands().SetProperty(2, "webtextinput", "1 10 20 16").ToArray(), [Char(0x1F600)]);
+        Assert.Equal((20f, 30f, 16f), (r.Args.CaretX, r.Args.CaretY, r.Args.CaretHeight));
+        Assert.True(r.Args.OutFlags.HasFlag(FrameOutFlags.WantsKeyboard));
+        var c = Only(r, "webinput");
+        Assert.Equal(((double)0x1F600, "\U0001F600"), (c.Fields["data"], c.Fields["text"]));
     }
 
     [Theory]
@@ -241,7 +247,8 @@ public class InputTests
     public void CharactersAreSanitised(int codepoint, string? value)
     {
         Start(Hud(2, "TextEntry", "width: 50px; height: 20px").Focus(2));
-        Assert.Equal(value, Send(Char(codepoint)).Events.LastOrDefault(e => e.Type == "change")?.Fields["value"]);
+        // One change at most: a character beyond U+FFFF goes in whole.
+        Assert.Equal(value is null ? [] : [value], Send(Char(codepoint)).Events.Where(e => e.Type == "change").Select(e => (string)e.Fields["value"]));
     }
 
     [Theory]
