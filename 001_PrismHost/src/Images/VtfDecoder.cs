@@ -39,7 +39,8 @@ internal static class VtfDecoder
         long high;
         long skip;
         if (minorVersion >= 3) {
-            int resources = (int)U32(data, 68);
+            // A header too short for the count has no resource entries.
+            int resources = data.Length >= 72 ? (int)U32(data, 68) : 0;
             high = -1;
             // Resource entries are 8 bytes each and start at offset 80. The loop stops at the
             // buffer end even when the count is larger. If several entries match, the last one

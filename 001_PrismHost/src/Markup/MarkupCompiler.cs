@@ -238,6 +238,11 @@ public static class MarkupCompiler
                         throw Error("text outside <root>");
                     }
 
+                    if (doc.Nodes[open.Peek()].Attrs.Count >= MaxAttributes)
+                    {
+                        throw Error($"more than {MaxAttributes} attributes");
+                    }
+
                     AddAttribute(open.Peek(), "text", CollapseText(text));
                 }
 
@@ -499,7 +504,7 @@ public static class MarkupCompiler
             var result = new StringBuilder(text.Length);
             bool separated = false;
 
-            string decoded = Decode(text).Trim();
+            string decoded = Decode(text);
 
             for (int i = 0; i < decoded.Length; i++)
             {
@@ -512,7 +517,8 @@ public static class MarkupCompiler
                     continue;
                 }
 
-                if (separated)
+                // Whitespace at either end is dropped, but not a non-breaking space there.
+                if (separated && result.Length > 0)
                 {
                     result.Append(' ');
                 }

@@ -346,7 +346,9 @@ internal sealed class ShaderLibrary
                 int under = key.IndexOf('_');
                 // For "c12" the slot is 12. For "c3_x" it is 3, read from between the 'c' and the
                 // '_'.
-                int slot = int.Parse(under < 0 ? key.AsSpan(1) : key.AsSpan(1, under - 1), System.Globalization.CultureInfo.InvariantCulture);
+                // Anything but digits there, as in "c1a_x", is not a constant.
+                if (!int.TryParse(under < 0 ? key.AsSpan(1) : key.AsSpan(1, under - 1), System.Globalization.NumberStyles.None, System.Globalization.CultureInfo.InvariantCulture, out int slot))
+                    continue;
                 // Only whole vectors are set in this first pass. Setting c0 gives up the automatic
                 // time in c0.
                 if (under < 0)
@@ -359,11 +361,12 @@ internal sealed class ShaderLibrary
         foreach ((string key, string value) in merged)
         {
             int under = key.IndexOf('_');
-            // Any key starting with 'c' that holds '_' lands here. A component after '_' other
-            // than x, y, z or w leaves the vector unchanged but still creates the slot.
-            if (key.Length >= 2 && key[0] == 'c' && under >= 0)
+            // Any key of a 'c', digits, '_' and a component lands here, so "color_x" and "c3_" are
+            // not constants. A component other than x, y, z or w leaves the vector unchanged but
+            // still creates the slot.
+            if (key.Length >= 2 && key[0] == 'c' && under >= 0 && under + 1 < key.Length
+                && int.TryParse(key.AsSpan(1, under - 1), System.Globalization.NumberStyles.None, System.Globalization.CultureInfo.InvariantCulture, out int slot))
             {
-                int slot = int.Parse(key.AsSpan(1, under - 1), System.Globalization.CultureInfo.InvariantCulture);
                 // A component without a whole vector starts from zero. For example, "c2_y=5" alone
                 // gives (0, 5, 0, 0).
                 var vector = constants.GetValueOrDefault(slot);

@@ -225,7 +225,7 @@ internal static class VcsFile
                 {
                     int o = infoOffset + j * 20;
                     // A record out of range ends the read; the records before it are kept.
-                    if (o < 0 || o + 20 > ctab.Length) break;
+                    if (o < 0 || o > ctab.Length - 20) break;
                     int nameOffset = I32(ctab, o);
                     int set = BinaryPrimitives.ReadUInt16LittleEndian(ctab.Slice(o + 4, 2));
                     int index = BinaryPrimitives.ReadUInt16LittleEndian(ctab.Slice(o + 6, 2));

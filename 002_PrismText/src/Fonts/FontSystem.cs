@@ -432,8 +432,8 @@ public sealed class FontLibrary : IDisposable
         {
             foreach (FontInstance instance in _byId)
                 instance.Font.Dispose();
-            // Faces of one collection share a blob, so only one file per blob is disposed.
-            foreach (FontFile file in _files.DistinctBy(f => f.Blob))
+            // Faces of one collection share a blob; disposing it again does nothing.
+            foreach (FontFile file in _files)
                 file.Dispose();
             _byId.Clear();
             _files.Clear();

@@ -190,14 +190,13 @@ public sealed class GlyphCache
 			foreach (var layer in layers)
 			{
 				var sub = Get(font.Id, layer.Glyph);
-				// Empty layers are left out of the bounds; if every layer is empty the box stays
-				// at MaxValue/MinValue.
+				// Empty layers are left out of the bounds; if every layer is empty the glyph is empty.
 				if (sub.Empty) continue;
 				// Put them together, union of all the layers
 				entry.MinX = MathF.Min(entry.MinX, sub.MinX); entry.MinY = MathF.Min(entry.MinY, sub.MinY);
 				entry.MaxX = MathF.Max(entry.MaxX, sub.MaxX); entry.MaxY = MathF.Max(entry.MaxY, sub.MaxY);
 			}
-			return entry;
+			return entry.MinX <= entry.MaxX ? entry : new GlyphEntry { Empty = true };
 		}
 
 		// Outline output

@@ -34,8 +34,8 @@ public sealed class ShapingTextEngine(FontLibrary fonts) : ITextEngine
     {
         // The width key is rounded to a quarter unit, so widths that differ by less than that
         // share one cache entry. For example, 100.13 becomes round(400.52) / 4 = 100.25. NaN,
-        // meaning no wrapping width, maps to -1, which no rounded width can equal.
-        float key = float.IsNaN(maxWidth) ? -1f : MathF.Round(maxWidth * 4f) / 4f;
+        // meaning no wrapping width, stays NaN, which as a key equals only NaN.
+        float key = float.IsNaN(maxWidth) ? float.NaN : MathF.Round(maxWidth * 4f) / 4f;
         lock (_lock)
         {
             // Fallback choices and the emoji coverage results both depend on which fonts are
