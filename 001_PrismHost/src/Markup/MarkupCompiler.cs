@@ -238,11 +238,6 @@ public static class MarkupCompiler
                         throw Error("text outside <root>");
                     }
 
-                    if (doc.Nodes[open.Peek()].Attrs.Count >= MaxAttributes)
-                    {
-                        throw Error($"more than {MaxAttributes} attributes");
-                    }
-
                     AddAttribute(open.Peek(), "text", CollapseText(text));
                 }
 
@@ -398,13 +393,6 @@ public static class MarkupCompiler
                     _pos = close + 1;
                 }
 
-                // Checked before adding, so at most MaxAttributes attributes are kept; text
-                // segments count toward it too.
-                if (doc.Nodes[node].Attrs.Count >= MaxAttributes)
-                {
-                    throw Error($"more than {MaxAttributes} attributes");
-                }
-
                 AddAttribute(node, name, value);
             }
         }
@@ -412,6 +400,13 @@ public static class MarkupCompiler
         private void AddAttribute(int node, string name, string value)
         {
             Node element = doc.Nodes[node];
+
+            // Checked before adding, so at most MaxAttributes attributes are kept; text
+            // segments count toward it too.
+            if (element.Attrs.Count >= MaxAttributes)
+            {
+                throw Error($"more than {MaxAttributes} attributes");
+            }
 
             if (name.Equals("ref", StringComparison.OrdinalIgnoreCase))
             {
