@@ -19,7 +19,7 @@ internal static class TextData
         return null;
     }
 
-    public static byte[] Bundled(string name) => File.ReadAllBytes(Path.Combine(Root, "001_PrismHost", "fonts", name));
+    public static byte[] Bundled(string name) => File.ReadAllBytes(Path.Combine(Root, "Prism.Host", "fonts", name));
 
     public static byte[] Font(string name) => File.ReadAllBytes(Path.Combine(Root, "tests", "Prism.Tests", "Data", "Fonts", name));
 
