@@ -99,10 +99,10 @@ internal sealed class EventWriter
     private void Name(byte kind, string name)
     {
         _bytes.Add(kind);
-        byte[] nb = Encoding.UTF8.GetBytes(name);
+        byte[] nameBytes = Encoding.UTF8.GetBytes(name);
         // The name length is stored in one byte, so names must stay within 255 UTF-8 bytes.
-        _bytes.Add((byte)nb.Length);
-        _bytes.AddRange(nb);
+        _bytes.Add((byte)nameBytes.Length);
+        _bytes.AddRange(nameBytes);
     }
 
     private void Put(uint v)

@@ -245,7 +245,7 @@ internal sealed partial class Session : IDisposable
     }
 
     // Whether the mouse isn't pinned to one root.
-    bool AnyRoot => _mouseRoot == uint.MaxValue;
+    bool AnyRoot => _mouseRoot == Abi.AnyRoot;
 
     /// <summary>
     /// A world root takes the mouse only while its own cursor is set. In click mode it takes the
@@ -287,7 +287,7 @@ internal sealed partial class Session : IDisposable
     void RouteButton(InputRecord input, RootEntry[] frontToBack)
     {
         // Button codes above 4 are clamped to 4, so a code of 7 is routed as button 4.
-        var button = (MouseButton)Math.Min(input.Code, (byte)4);     // Codes past the last button count as it.
+        var button = (MouseButton)Math.Min(input.Code, (ushort)MouseButton.Forward);     // Codes past the last button count as it.
         if (input.A != 0)
         {
             // A press goes to the topmost root the cursor is over, and the other roots lose their focus.
@@ -308,7 +308,7 @@ internal sealed partial class Session : IDisposable
         else
         {
             // A release goes to every root with a pressed panel, wherever the cursor is now.
-            if (button == MouseButton.Left) _drag.Release(Roots(frontToBack), _cursor);
+            if (button == MouseButton.Left) _drag.Release(ScreenRoots(frontToBack), _cursor);
             foreach (var r in frontToBack)
                 if (r.Root.PressedPanel is not null) r.Root.ProcessMouseButton(button, false);
         }
@@ -326,7 +326,7 @@ internal sealed partial class Session : IDisposable
                 MoveMouse(frontToBack, _cursor);     // The roots learn where the cursor is before the button reaches them.
                 // An input B value of 2 marks the button as a click meant for world roots. Both
                 // flags are cleared again in the finally block, even when routing throws.
-                _routingButton = true; _useClick = input.B == 2;
+                _routingButton = true; _useClick = input.B == MouseButtonKind.UseKey;
                 try { RouteButton(input, frontToBack); }
                 finally { _routingButton = _useClick = false; }
                 break;
@@ -428,7 +428,7 @@ internal sealed partial class Session : IDisposable
         return null;
     }
 
-    static RootPanel[] Roots(RootEntry[] frontToBack) => frontToBack.Where(r => !r.IsWorld).Select(r => r.Root).ToArray();
+    static RootPanel[] ScreenRoots(RootEntry[] frontToBack) => frontToBack.Where(r => !r.IsWorld).Select(r => r.Root).ToArray();
 
     void MoveMouse(RootEntry[] frontToBack, Vector2 cursor)
     {
@@ -444,7 +444,7 @@ internal sealed partial class Session : IDisposable
             else r.Root.UpdateHover();
             TrackHover(r);
         }
-        _drag.Move(Roots(frontToBack), cursor);
+        _drag.Move(ScreenRoots(frontToBack), cursor);
     }
 
     /// <summary>Works out which panels a root's pointer enters and leaves since the last move, and sends the game their events.</summary>
@@ -517,10 +517,10 @@ internal sealed partial class Session : IDisposable
         Panel? panel = null; { SortRoots(); foreach (var r in _cursorOrder) { panel = r.Root.PressedPanel ?? r.Root.HoveredPanel; if (panel is not null) break; } }
         if (panel is null) return 0;
         // A webview uses the cursor its page reports rather than its computed style.
-        string? response = panel is WebView web ? web.PageCursor : panel.ComputedStyle.GetObject<string>(StyleProperty.Cursor);
+        string? cursor = panel is WebView web ? web.PageCursor : panel.ComputedStyle.GetObject<string>(StyleProperty.Cursor);
         // A missing or unknown cursor name maps to 2; 0 is returned only when no panel is pressed
         // or hovered.
-        return (response ?? "").Trim().ToLowerInvariant() switch
+        return (cursor ?? "").Trim().ToLowerInvariant() switch
         {
             "pointer"                                   => 14,
             "text" or "vertical-text"                   => 3,
@@ -770,11 +770,11 @@ internal sealed partial class Session : IDisposable
 
             case Op.Remove:
             {
-                var soon = r.U8() != 0;
+                var instant = r.U8() != 0;
                 var panel = Get(id); Forget(panel);
                 // Forget runs before Delete, so no handle is left pointing to a deleted panel.
                 if (panel is RootPanel gone) { _roots.RemoveAll(x => x.Root == gone); _rootsVersion++; }
-                panel.Delete(soon);
+                panel.Delete(instant);
                 break;
             }
 
@@ -966,15 +966,15 @@ internal sealed partial class Session : IDisposable
 
             case Op.Focus:
                 // Focus for id 0 clears focus on every root but leaves _focusRoot unchanged.
-                if (id == 0) foreach (var r2 in _roots) r2.Root.SetFocus(null);      // No one's focus.
+                if (id == 0) foreach (var entry in _roots) entry.Root.SetFocus(null);      // No one's focus.
                 else
                 {
                     var panel = Get(id);
                     var root = _roots.Find(x => x.Root == panel.FindRootPanel());
                     // Focus requires the single-focus invariant, a panel focused in one root while another keeps one is the state
                     // that delivers a key to the wrong place, so the roots that aren't getting it let theirs go.
-                    foreach (var r2 in _roots)
-                        if (r2 != root) r2.Root.SetFocus(null);
+                    foreach (var other in _roots)
+                        if (other != root) other.Root.SetFocus(null);
                     if (root is not null) root.Root.SetFocus(panel);
                     // A panel that isn't under a tracked root sets _focusRoot to null.
                     _focusRoot = root;
@@ -1361,10 +1361,10 @@ internal sealed partial class Session : IDisposable
             return Kebab(Enum.ToObject(info.EnumType, (int)value.Number)?.ToString() ?? "");
         return value.Object switch
         {
-            ShadowList s => s.Items.Count == 0 ? "none" : string.Join(", ", s.Items.Select(s =>
+            ShadowList shadows => shadows.Items.Count == 0 ? "none" : string.Join(", ", shadows.Items.Select(s =>
                 FormattableString.Invariant($"{(s.Inset ? "inset " : "")}{s.OffsetX:0.##}px {s.OffsetY:0.##}px {s.Blur:0.##}px {s.Spread:0.##}px {s.Color}"))),
             TransformList t => t.Ops.Count == 0 ? "none" : string.Join(" ", t.Ops.Select(Transform)),
-            TransitionList x => string.Join(", ", x.Items.Select(t => FormattableString.Invariant($"{t.Property} {t.Duration / 1000f:0.###}s {t.TimingFunction}{(t.Delay != 0 ? $" {t.Delay / 1000f:0.###}s" : "")}"))),
+            TransitionList transitions => string.Join(", ", transitions.Items.Select(t => FormattableString.Invariant($"{t.Property} {t.Duration / 1000f:0.###}s {t.TimingFunction}{(t.Delay != 0 ? $" {t.Delay / 1000f:0.###}s" : "")}"))),
             _ => UiInspector.FormatValue(info, value),
         };
     }
@@ -1388,7 +1388,7 @@ internal sealed partial class Session : IDisposable
             var panel = UiInspector.PanelAt(entry.Root, new(x, y));
             // A hit on the root itself doesn't count, so a transparent root lets the search go on
             // to the roots below it.
-            if (panel is not null && panel != entry.Root) { var id = HandleOf(panel); return id.ToString(CultureInfo.InvariantCulture); }
+            if (panel is not null && panel != entry.Root) return Invariant(HandleOf(panel));
         }
         // "0" means no panel was found; null means the argument wasn't two numbers.
         return "0";

@@ -47,9 +47,9 @@ internal static class SourceKeys
     /// <summary>Engine key code → Prism-UI <see cref="UiKey"/>.</summary>
     public static UiKey ToUiKey(int code) => code switch
     {
-        >= F1 and <= F12 => (UiKey)(UiKey.F1 + (code - F1)),
-        >= (int)Key0 and <= 10 => (UiKey)((int)UiKey.D0 + (code - Key0)),
-        >= (int)KeyA and <= KeyZ => (UiKey)((int)UiKey.A + (code - KeyA)),
+        >= F1 and <= F12 => UiKey.F1 + (code - F1),
+        >= Key0 and <= 10 => UiKey.D0 + (code - Key0),
+        >= KeyA and <= KeyZ => UiKey.A + (code - KeyA),
 
         PadEnter or Enter => UiKey.Enter,
         Space => UiKey.Space,

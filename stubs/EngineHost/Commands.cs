@@ -50,7 +50,7 @@ public sealed class Commands
 
     public Commands CreateRoot(uint id) => Put(1, id);
     public Commands CreatePanel(uint id, uint parent, string type) => Put(2, id, parent, type);
-    public Commands Remove(uint id, bool soon = false) => Put(3, id, soon);
+    public Commands Remove(uint id, bool instant = false) => Put(3, id, instant);
     public Commands AddClass(uint id, string name) => Put(4, id, name);
     public Commands RemoveClass(uint id, string name) => Put(5, id, name);
     public Commands SetClass(uint id, string name, bool on) => Put(6, id, name, on);

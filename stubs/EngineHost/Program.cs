@@ -20,13 +20,13 @@ public static class Program
         Print("UI", Calls.Frame(ui.ToArray(), time: 0));
 
         // A click in the middle of the button, then typing into the entry. Queries: 2 bounds, 3 value, 4 focused.
-        float[] b = Array.ConvertAll((Calls.Query(2, 3) ?? "0 0 0 0").Split(' '), s => float.Parse(s, System.Globalization.CultureInfo.InvariantCulture));
-        (int x, int y) = ((int) (b[0] + b[2] / 2), (int) (b[1] + b[3] / 2));
+        float[] bounds = Array.ConvertAll((Calls.Query(2, 3) ?? "0 0 0 0").Split(' '), s => float.Parse(s, System.Globalization.CultureInfo.InvariantCulture));
+        (int x, int y) = ((int) (bounds[0] + bounds[2] / 2), (int) (bounds[1] + bounds[3] / 2));
         Print("click", Calls.Frame([], [Inputs.Cursor(x, y), Inputs.Button(0, true), Inputs.Button(0, false)], time: 0.1));
         // Key codes are the engine's: 11 is A, 64 is Enter.
         Print("typing", Calls.Frame(new Commands().Focus(4).ToArray(),
             [Inputs.Key(11, true), Inputs.Char('A'), Inputs.Key(11, false), .. "da".Select(c => Inputs.Char(c)), Inputs.Key(64, true)], time: 0.2));
-        Console.WriteLine($"Query: button bounds {string.Join(" ", b)}; entry value \"{Calls.Query(3, 4)}\"; focused {Calls.Query(4, 0)}");
+        Console.WriteLine($"Query: button bounds {string.Join(" ", bounds)}; entry value \"{Calls.Query(3, 4)}\"; focused {Calls.Query(4, 0)}");
 
         const string Markup = """
             <root>

@@ -58,8 +58,8 @@ public partial class Panel
             FontWeight = (int)s.GetNumber(StyleProperty.FontWeight, 400),
             Italic = s.GetEnumValue(StyleProperty.FontStyle, 0) == (int)FontStyle.Italic,
             LineHeight = s.GetLength(StyleProperty.LineHeight, Length.Auto).Resolve(FontPx, FontPx, scale),
-            LetterSpacing = Zero(s.GetLength(StyleProperty.LetterSpacing, default).Resolve(0, FontPx, scale)),
-            WordSpacing = Zero(s.GetLength(StyleProperty.WordSpacing, default).Resolve(0, FontPx, scale)),
+            LetterSpacing = FiniteOrZero(s.GetLength(StyleProperty.LetterSpacing, default).Resolve(0, FontPx, scale)),
+            WordSpacing = FiniteOrZero(s.GetLength(StyleProperty.WordSpacing, default).Resolve(0, FontPx, scale)),
             TabularNums = s.GetEnumValue(StyleProperty.FontVariantNumeric, 0) == (int)FontVariantNumeric.TabularNums,
             Ellipsis = s.GetEnumValue(StyleProperty.TextOverflow, 0) == (int)TextOverflow.Ellipsis,
             WhiteSpace = (WhiteSpace)s.GetEnumValue(StyleProperty.WhiteSpace, 0),
@@ -68,7 +68,7 @@ public partial class Panel
         };
     }
 
-    static float Zero(float v) => float.IsFinite(v) ? v : 0;
+    static float FiniteOrZero(float v) => float.IsFinite(v) ? v : 0;
 
     TextLayout? LayoutText(float width)
     {
@@ -90,7 +90,7 @@ public partial class Panel
         _cbWidth = cbWidth; _cbHeight = cbHeight;
         float w = float.IsNaN(cbWidth) ? 0 : cbWidth;
         Edges E(StyleProperty top, StyleProperty right, StyleProperty bottom, StyleProperty left) =>
-            new(Zero(Px(top, w, 0)), Zero(Px(right, w, 0)), Zero(Px(bottom, w, 0)), Zero(Px(left, w, 0)));
+            new(FiniteOrZero(Px(top, w, 0)), FiniteOrZero(Px(right, w, 0)), FiniteOrZero(Px(bottom, w, 0)), FiniteOrZero(Px(left, w, 0)));
         Box.Margin = E(StyleProperty.MarginTop, StyleProperty.MarginRight, StyleProperty.MarginBottom, StyleProperty.MarginLeft);
         Box.Padding = E(StyleProperty.PaddingTop, StyleProperty.PaddingRight, StyleProperty.PaddingBottom, StyleProperty.PaddingLeft);
         Box.Border = ComputedStyle.GetEnumValue(StyleProperty.BorderStyle, 0) == (int)BorderStyle.None ? default
@@ -101,9 +101,9 @@ public partial class Panel
     float EdgeHeight => Box.Padding.Top + Box.Padding.Bottom + Box.Border.Top + Box.Border.Bottom;
 
     float ClampWidth(float w) => MathF.Max(MathF.Min(w, Px(StyleProperty.MaxWidth, _cbWidth, float.PositiveInfinity) is var max && float.IsNaN(max) ? float.PositiveInfinity : max),
-        Zero(Px(StyleProperty.MinWidth, _cbWidth, 0)));
+        FiniteOrZero(Px(StyleProperty.MinWidth, _cbWidth, 0)));
     float ClampHeight(float h) => MathF.Max(MathF.Min(h, Px(StyleProperty.MaxHeight, _cbHeight, float.PositiveInfinity) is var max && float.IsNaN(max) ? float.PositiveInfinity : max),
-        Zero(Px(StyleProperty.MinHeight, _cbHeight, 0)));
+        FiniteOrZero(Px(StyleProperty.MinHeight, _cbHeight, 0)));
 
     /// <summary>The border box this panel takes with the given border-box width and height (NaN where auto).</summary>
     Vector2 Measure(float width, float height, int pass)
@@ -154,7 +154,7 @@ public partial class Panel
         var s = ComputedStyle;
         bool row = s.GetEnumValue(StyleProperty.FlexDirection, 0) == (int)FlexDirection.Row;
         float mainAvail = row ? innerW : innerH, crossAvail = row ? innerH : innerW;
-        float gap = Zero(Px(row ? StyleProperty.ColumnGap : StyleProperty.RowGap, mainAvail, 0));
+        float gap = FiniteOrZero(Px(row ? StyleProperty.ColumnGap : StyleProperty.RowGap, mainAvail, 0));
         var align = (AlignItems)s.GetEnumValue(StyleProperty.AlignItems, 0);
         var items = new List<Panel>();
         foreach (var c in _children)

@@ -186,7 +186,7 @@ public partial class Panel
     Vector4 Radii(float scale)
     {
         var s = ComputedStyle;
-        float R(StyleProperty p) => Zero(s.GetLength(p, default).Resolve(Box.Rect.Width, FontPx, scale));
+        float R(StyleProperty p) => FiniteOrZero(s.GetLength(p, default).Resolve(Box.Rect.Width, FontPx, scale));
         return new(R(StyleProperty.BorderTopLeftRadius), R(StyleProperty.BorderTopRightRadius), R(StyleProperty.BorderBottomRightRadius), R(StyleProperty.BorderBottomLeftRadius));
     }
 
@@ -283,9 +283,9 @@ public partial class Panel
             else if (float.IsNaN(w) && !float.IsNaN(h)) (iw, ih) = (ih > 0 ? iw * h / ih : 0, h);
             else if (!float.IsNaN(w)) (iw, ih) = (w, h);
         }
-        Css.TryPosition(Css.Words(s.GetObject<string>(StyleProperty.BackgroundPosition) ?? "0% 0%"), out var px, out var py);
-        float x = px.Unit == LengthUnit.Percent ? (area.Width - iw) * px.Value / 100 : px.Resolve(0, FontPx, scale);
-        float y = py.Unit == LengthUnit.Percent ? (area.Height - ih) * py.Value / 100 : py.Resolve(0, FontPx, scale);
+        Css.TryPosition(Css.Words(s.GetObject<string>(StyleProperty.BackgroundPosition) ?? "0% 0%"), out var posX, out var posY);
+        float x = posX.Unit == LengthUnit.Percent ? (area.Width - iw) * posX.Value / 100 : posX.Resolve(0, FontPx, scale);
+        float y = posY.Unit == LengthUnit.Percent ? (area.Height - ih) * posY.Value / 100 : posY.Resolve(0, FontPx, scale);
         return new UiRect(area.X + x, area.Y + y, iw, ih);
     }
 

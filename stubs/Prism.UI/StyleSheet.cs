@@ -105,12 +105,9 @@ internal sealed class Selector
     public static Selector? Parse(string text)
     {
         var selector = new Selector();
-        var tokens = new List<string>();
-        foreach (var word in Css.Words(text.Replace(">", " > ")))
-            tokens.Add(word);
         bool child = false;
         var parts = new List<(Compound, bool)>();
-        foreach (var token in tokens)
+        foreach (var token in Css.Words(text.Replace(">", " > ")))
         {
             if (token == ">")
             {
@@ -127,8 +124,8 @@ internal sealed class Selector
         // Read left to right; stored right to left, with each part told whether it must be a direct child of the next.
         for (int i = parts.Count - 1; i >= 0; i--)
         {
-            var (compound, _) = parts[i];
-            compound.ChildOfNext = parts[i].Item2;
+            var (compound, childOfNext) = parts[i];
+            compound.ChildOfNext = childOfNext;
             selector._parts.Add(compound);
             selector.Specificity += (compound.Id is null ? 0 : 10000) + 100 * (compound.Classes.Count + System.Numerics.BitOperations.PopCount((uint)compound.Pseudo))
                 + (compound.Element is null ? 0 : 1);

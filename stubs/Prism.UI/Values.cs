@@ -237,8 +237,8 @@ public sealed class TransformList
             Length.TryParse(x, out var lx) && Length.TryParse(y, out var ly) && lx.Unit != LengthUnit.Auto && ly.Unit != LengthUnit.Auto
                 ? new TransformOp { Kind = TransformOpKind.Translate, X = lx, Y = ly, ScaleX = 1, ScaleY = 1 } : null;
         static TransformOp? Scale(string x, string y) =>
-            Css.TryNumber(x, out var sx, out var px) && Css.TryNumber(y, out var sy, out var py)
-                ? new TransformOp { Kind = TransformOpKind.Scale, ScaleX = px ? sx / 100 : sx, ScaleY = py ? sy / 100 : sy } : null;
+            Css.TryNumber(x, out var sx, out var xPercent) && Css.TryNumber(y, out var sy, out var yPercent)
+                ? new TransformOp { Kind = TransformOpKind.Scale, ScaleX = xPercent ? sx / 100 : sx, ScaleY = yPercent ? sy / 100 : sy } : null;
         static TransformOp? Skew(string x, string y) =>
             Css.TryAngle(x, out var ax) && Css.TryAngle(y, out var ay)
                 ? new TransformOp { Kind = TransformOpKind.Skew, X = new(ax, LengthUnit.Px), Y = new(ay, LengthUnit.Px), ScaleX = 1, ScaleY = 1 } : null;

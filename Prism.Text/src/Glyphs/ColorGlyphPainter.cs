@@ -269,14 +269,14 @@ internal static partial class ColorGlyphPainter
                 if (cov <= 0) continue;
                 // Scaling a premultiplied colour by coverage scales both colour and alpha, which
                 // keeps it premultiplied.
-                Vector4 paint2 = paint(Vector2.Transform(new Vector2(x + 0.5f, y + 0.5f), inverse)) * cov;
-                if (paint2.W <= 0) continue;
+                Vector4 covered = paint(Vector2.Transform(new Vector2(x + 0.5f, y + 0.5f), inverse)) * cov;
+                if (covered.W <= 0) continue;
                 int o = index * 4;
-                float inv = 1f - paint2.W; //source-over the clipped paint (premultiplied) onto the layer
-                layer[o] = paint2.X + layer[o] * inv;
-                layer[o + 1] = paint2.Y + layer[o + 1] * inv;
-                layer[o + 2] = paint2.Z + layer[o + 2] * inv;
-                layer[o + 3] = paint2.W + layer[o + 3] * inv;
+                float inv = 1f - covered.W; //source-over the clipped paint (premultiplied) onto the layer
+                layer[o] = covered.X + layer[o] * inv;
+                layer[o + 1] = covered.Y + layer[o + 1] * inv;
+                layer[o + 2] = covered.Z + layer[o + 2] * inv;
+                layer[o + 3] = covered.W + layer[o + 3] * inv;
             }
     }
 
@@ -364,8 +364,8 @@ internal static partial class ColorGlyphPainter
             // first < t < last holds here, so the scan stops at or before the last offset.
             int hi = 1;
             while (offsets[hi] < t) hi++;
-            float span2 = offsets[hi] - offsets[hi - 1];
-            float f = span2 <= 1e-9f ? 1f : (t - offsets[hi - 1]) / span2;
+            float stopSpan = offsets[hi] - offsets[hi - 1];
+            float f = stopSpan <= 1e-9f ? 1f : (t - offsets[hi - 1]) / stopSpan;
             return Vector4.Lerp(colors[hi - 1], colors[hi], f);
         }
     }
@@ -383,17 +383,17 @@ internal static partial class ColorGlyphPainter
         Guard(data, s =>
         {
             ColorLine colors = ReadLine(line);
-            Vector2 axis0 = new(x0, y0), axis = new Vector2(x1, y1) - axis0;
-            Vector2 normal = new Vector2(x2, y2) - axis0;
-            if (normal.LengthSquared() > 1e-12f)
+            Vector2 p0 = new(x0, y0), axis = new Vector2(x1, y1) - p0;
+            Vector2 toP2 = new Vector2(x2, y2) - p0;
+            if (toP2.LengthSquared() > 1e-12f)
             {
-                Vector2 n = Vector2.Normalize(new Vector2(normal.Y, -normal.X));
+                Vector2 n = Vector2.Normalize(new Vector2(toP2.Y, -toP2.X));
                 axis = n * Vector2.Dot(axis, n);
             }
 
-            float length2 = axis.LengthSquared();
-            if (length2 < 1e-12f) return; //degenerate gradient paints nothing
-            Fill(s, t => colors.At(Vector2.Dot(t - axis0, axis) / length2));
+            float lengthSquared = axis.LengthSquared();
+            if (lengthSquared < 1e-12f) return; //degenerate gradient paints nothing
+            Fill(s, t => colors.At(Vector2.Dot(t - p0, axis) / lengthSquared));
         });
 
     /// <summary>

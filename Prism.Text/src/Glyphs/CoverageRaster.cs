@@ -131,16 +131,16 @@ internal sealed class CoverageRaster
     /// Adds the fractional pixel overlap of [x0, x1). For example, with x0 = 1.25 and x1 = 3.5,
     /// pixel 1 gets 0.75w, pixel 2 gets w, and pixel 3 gets 0.5w.
     /// </summary>
-    private void AddSpan(float[] coverage, int row, float x0, float x1, float weight)
+    private void AddSpan(float[] coverage, int rowOffset, float x0, float x1, float weight)
     {
         x0 = Math.Clamp(x0, 0, _width);
         x1 = Math.Clamp(x1, 0, _width);
         if (x1 <= x0) return;
         int first = (int)MathF.Floor(x0), last = Math.Min((int)MathF.Ceiling(x1) - 1, _width - 1);
         //contribution = overlap length, so the leftmost & rightmost pixels get it clipped down
-        if (first == last) { coverage[row + first] += (x1 - x0) * weight; return; }
-        coverage[row + first] += (first + 1 - x0) * weight;
-        for (int x = first + 1; x < last; x++) coverage[row + x] += weight;
-        coverage[row + last] += (x1 - last) * weight;
+        if (first == last) { coverage[rowOffset + first] += (x1 - x0) * weight; return; }
+        coverage[rowOffset + first] += (first + 1 - x0) * weight;
+        for (int x = first + 1; x < last; x++) coverage[rowOffset + x] += weight;
+        coverage[rowOffset + last] += (x1 - last) * weight;
     }
 }

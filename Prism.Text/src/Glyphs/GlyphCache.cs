@@ -314,8 +314,8 @@ public sealed class GlyphCache
 		entry.BandBase = BandSlots;
 		// The total slot count is headers plus all member entries. A curve can appear in several
 		// bands, so this can be more than the curve count.
-		int start = n * 2 + bands.Sum(l => l.Count);
-		EnsureBands(entry.BandBase + start);
+		int slotCount = n * 2 + bands.Sum(l => l.Count);
+		EnsureBands(entry.BandBase + slotCount);
 
 		int cursor = entry.BandBase + n * 2;
 		for (int i = 0; i < n * 2; i++)
@@ -380,7 +380,7 @@ public sealed class GlyphCache
 		// Zero layers means this is not a COLRv0 glyph, so the caller falls back to the outline.
 		if (total == 0) return null;
 
-		var records = new LayerRecord[(int)total];
+		var records = new LayerRecord[total];
 		// The second call is given the capacity in count, and count is then updated to the number
 		// actually written, which the layer loop uses.
 		count = total;
@@ -391,7 +391,7 @@ public sealed class GlyphCache
 		// COLRv0 layer colors are indices into the palette.
 		uint all = 0;
 		uint colorCount = hb_ot_color_palette_get_colors(face, 0, 0, &all, null);
-		uint[] colors = new uint[(int)colorCount];
+		uint[] colors = new uint[colorCount];
 		all = colorCount;
 		if (colorCount > 0)
 		{
@@ -399,7 +399,7 @@ public sealed class GlyphCache
 				hb_ot_color_palette_get_colors(face, 0, 0, &all, c);
 		}
 
-		var layers = new GlyphLayer[(int)count];
+		var layers = new GlyphLayer[count];
 		for (int i = 0; i < count; i++)
 		{
 			uint ci = records[i].ColorIndex;
@@ -407,7 +407,7 @@ public sealed class GlyphCache
 			// 0xFFFF is the foreground color; hb_color_t BGRA -> ARGB
 			if (ci != 0xFFFF && ci < (uint)colors.Length)
 			{
-				uint color = colors[(int)ci];
+				uint color = colors[ci];
 				// Example: hb_color_t 0x11223344 (B, G, R, A) becomes ARGB 0x44332211.
 				argb = (color & 0xFF) << 24 | ((color >> 8) & 0xFF) << 16 | ((color >> 16) & 0xFF) << 8 | (color >> 24);
 			}

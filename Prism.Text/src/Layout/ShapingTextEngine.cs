@@ -60,7 +60,7 @@ public sealed class ShapingTextEngine(FontLibrary fonts) : ITextEngine
         // key; the later Store simply overwrites the earlier one. The layout uses the rounded key
         // rather than maxWidth, so the cached result is exactly what any width in that bucket
         // would get.
-        var layout = DoLayout(text, spec, float.IsNaN(maxWidth) ? float.NaN : key);
+        var layout = DoLayout(text, spec, key);
         lock (_lock)
             Store((text, spec, key), layout);
         return layout;
@@ -98,7 +98,7 @@ public sealed class ShapingTextEngine(FontLibrary fonts) : ITextEngine
         // This is the distance from the top of the line to the baseline, with the extra line
         // height split evenly above and below. For example, with a line height of 24, an ascent of
         // 12.8 and a descent of 3.2, the result is (24 - 16) / 2 + 12.8 = 16.8.
-        float leading = (lineHeight - (ascent + descent)) * 0.5f + ascent;
+        float baseline = (lineHeight - (ascent + descent)) * 0.5f + ascent;
 
         if (primary is null || text.Length == 0)
             return Empty(text, lineHeight, text.Length == 0 ? 0 : 1);
@@ -162,20 +162,20 @@ public sealed class ShapingTextEngine(FontLibrary fonts) : ITextEngine
             // Visual order: a line holds runs from several embedding levels, and
             // reversing a right-to-left run alone would reorder Latin-with-Arabic
             // as badly as no reordering at all.
-            foreach (var (runIndex, fFirst, fLast) in VisualFragments(runs, glyphs, first, limit))
+            foreach (var (runIndex, fragmentFirst, fragmentLimit) in VisualFragments(runs, glyphs, first, limit))
             {
                 var run = runs[runIndex];
                 bool rtl = (run.Level & 1) != 0;
                 // Fragment glyphs are in logical order, so a right-to-left fragment is walked
                 // backwards to place its glyphs from left to right.
-                for (int i = 0; i < fLast - fFirst; i++)
+                for (int i = 0; i < fragmentLimit - fragmentFirst; i++)
                 {
-                    var g = glyphs[rtl ? fLast - 1 - i : fFirst + i];
+                    var g = glyphs[rtl ? fragmentLimit - 1 - i : fragmentFirst + i];
                     positioned.Add(new PositionedGlyph
                     {
                         Key = new GlyphKey(run.Font.Id, g.Glyph, size),
                         X = x + g.OffsetX,
-                        Y = top + leading - g.OffsetY,
+                        Y = top + baseline - g.OffsetY,
                         CharIndex = g.Cluster,
                         Advance = g.Advance,
                     });
@@ -186,7 +186,7 @@ public sealed class ShapingTextEngine(FontLibrary fonts) : ITextEngine
             {
                 FirstGlyph = lineStart, GlyphCount = positioned.Count - lineStart,
                 FirstChar = first, CharCount = limit - first,
-                Top = top, Baseline = top + leading, Height = lineHeight, Width = lineWidth,
+                Top = top, Baseline = top + baseline, Height = lineHeight, Width = lineWidth,
             };
             top += lineHeight;
         }
@@ -237,7 +237,7 @@ public sealed class ShapingTextEngine(FontLibrary fonts) : ITextEngine
     /// — a combining mark, a variation selector, a skin tone, a joiner, a tag.</summary>
     private static bool Attaches(int cp)
     {
-        if (cp == 0x200C || cp == 0x200D
+        if (cp == 0x200C || cp == EmojiSequences.Zwj
             || cp is >= 0xFE00 and <= 0xFE0F or >= 0xE0100 and <= 0xE01EF
                     or >= 0x1F3FB and <= 0x1F3FF or >= 0xE0020 and <= 0xE007F)
             return true;
@@ -359,7 +359,8 @@ public sealed class ShapingTextEngine(FontLibrary fonts) : ITextEngine
     /// <summary>Joiners, variation selectors and tags. Coverage of a sequence
     /// counts only the glyphs of its other code points.</summary>
     private static bool IsInvisible(int cp) =>
-        cp is 0x200C or 0x200D or 0xFE0E or 0xFE0F or 0xE007F || EmojiSequences.IsTag(cp);
+        cp is 0x200C or EmojiSequences.Zwj or EmojiSequences.Vs15 or EmojiSequences.Vs16
+            or EmojiSequences.CancelTag || EmojiSequences.IsTag(cp);
 
     private static Coverage Measure(FontInstance font, string sequence)
     {

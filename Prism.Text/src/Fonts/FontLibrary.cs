@@ -198,8 +198,8 @@ public sealed class FontLibrary : IDisposable
         {
             List<FontInstance> candidates = new(2);
             // The configured emoji family is added even when it has no colour tables.
-            if (_emojiFamily is not null && _byFamily.TryGetValue(_emojiFamily, out List<FontFile>? scalable))
-                candidates.Add(Instance(Best(scalable, weight, italic), weight));
+            if (_emojiFamily is not null && _byFamily.TryGetValue(_emojiFamily, out List<FontFile>? emojiFiles))
+                candidates.Add(Instance(Best(emojiFiles, weight, italic), weight));
             foreach (string fallback in _fallbackFamilies)
             {
                 if (!_byFamily.TryGetValue(fallback, out List<FontFile>? files))
@@ -279,8 +279,8 @@ public sealed class FontLibrary : IDisposable
                 chosen = Instance(Best(files, weight, italic), weight);
                 break;
             }
-            if (chosen is null && _byFamily.TryGetValue(DefaultFamily, out List<FontFile>? fallback))
-                chosen = Instance(Best(fallback, weight, italic), weight);
+            if (chosen is null && _byFamily.TryGetValue(DefaultFamily, out List<FontFile>? defaultFiles))
+                chosen = Instance(Best(defaultFiles, weight, italic), weight);
             // Last resort is the first registered face, so any registration makes the result
             // non-null.
             if (chosen is null)
@@ -407,7 +407,7 @@ public sealed class FontLibrary : IDisposable
     private static unsafe string? ReadFamily(Face face)
     {
         // Typographic family (name id 16) preferred, then the basic family (id 1).
-        foreach (uint nameId in (uint[])[16, 1])
+        foreach (uint nameId in (uint[])[NameIdTypographicFamily, NameIdFamily])
         {
             uint length = 0;
             // First call with a null buffer only reports the UTF-16 length of the name.
