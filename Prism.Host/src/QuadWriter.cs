@@ -113,10 +113,10 @@ internal static class QuadWriter
         // A shader resource resolves to its own program and may need several instances.
         var shader = q.Resource as ShaderTexture;
         var resolved = shader?.Resolve();
-        var shaderExtra = resolved is not null ? ScreenSpaceInstances(resolved) : 1;
+        var imageInstances = resolved is not null ? ScreenSpaceInstances(resolved) : 1;
         // This must agree with what the writes below produce. The caller advances by it even when
         // nothing fits and 0 is returned.
-        instances = shaderExtra + (hasFill ? 1 : 0) + (hasBorder ? 1 : 0);
+        instances = imageInstances + (hasFill ? 1 : 0) + (hasBorder ? 1 : 0);
         // All or nothing: when the parts don't all fit, none are written.
         if (output.Length < instances) return 0;
 
@@ -130,7 +130,7 @@ internal static class QuadWriter
         }
         // WriteScreenSpace may write zero instances when the program is 0. Only the count it
         // returns is added, so written can fall short of instances.
-        if (resolved is not null) written += WriteScreenSpace(q, output.Slice(written), resolved, ((ShaderTexture)q.Resource!).Images);
+        if (resolved is not null) written += WriteScreenSpace(q, output.Slice(written), resolved, shader!.Images);
         else WriteImage(q, ref output[written++], gradients);
         if (hasBorder)
         {
@@ -160,7 +160,7 @@ internal static class QuadWriter
             o.Xform1.Z = ModeImage;
             // Texel centres, and the content's far edge rather than the view's.
             o.Extra = new Vector4(0.5f / tw, 0.5f / th, (vw - 0.5f) / tw, (vh - 0.5f) / th);
-            o.BorderLeft = (uint)(0xFF000000u | (q.PointSample ? 0x00FF0000u : 0));
+            o.BorderLeft = 0xFF000000u | (q.PointSample ? 0x00FF0000u : 0);
             o.BorderTop = (uint)material.Handle;
         }
         else if (q.Resource is NativeTexture t)
@@ -171,7 +171,7 @@ internal static class QuadWriter
             var repeatX = ((int)q.ImageRepeat & 1) != 0;
             var repeatY = ((int)q.ImageRepeat & 2) != 0;
             // Straight-alpha mode rides in the top byte of BorderLeft.
-            o.BorderLeft = (uint)((t.StraightAlpha ? 0xFF000000u : 0) | (q.PointSample ? 0x00FF0000u : 0) | (repeatY ? 0x0000FF00u : 0) | (repeatX ? 0x000000FFu : 0));
+            o.BorderLeft = (t.StraightAlpha ? 0xFF000000u : 0) | (q.PointSample ? 0x00FF0000u : 0) | (repeatY ? 0x0000FF00u : 0) | (repeatX ? 0x000000FFu : 0);
             o.BorderTop = (uint)t.HandleAt(Time);
             if (t.Svg is not null)
             {
@@ -190,13 +190,12 @@ internal static class QuadWriter
         {
             var g = (Gradient)q.Resource!;
             o.Xform1.Z = ModeGradient;
-            var gradient = q.ImageRect;
-            GradientParameters(g, gradients!, gradient.Width, gradient.Height, out var main, out var centre, out var radii);
+            GradientParameters(g, gradients!, q.ImageRect.Width, q.ImageRect.Height, out var main, out var centre, out var radii);
             o.Extra = main;
             o.Xform1.W = g.RepeatPeriod;
             var repeatX = ((int)q.ImageRepeat & 1) != 0;
             var repeatY = ((int)q.ImageRepeat & 2) != 0;
-            o.BorderLeft = (uint)((repeatY ? 0x0000FF00u : 0) | (repeatX ? 0x000000FFu : 0));
+            o.BorderLeft = (repeatY ? 0x0000FF00u : 0) | (repeatX ? 0x000000FFu : 0);
             // The centre relative to the rect, as a fraction of its own size.
             o.BorderTop = Pack16(centre.X, centre.Y, -1f, 4f);
             // Radii are fractions of the rect too, packed over a wider range than the centre.
@@ -265,9 +264,9 @@ internal static class QuadWriter
         o.Color = Argb(shader.Tint);
         // Samplers are resolved from their declared source; "backdrop" marks the layer behind the
         // quad as a bit rather than a handle.
-        Span<uint> handles = stackalloc uint[8];
+        Span<uint> handles = stackalloc uint[ShaderLibrary.Slots];
         var backdrop = 0u;
-        for (var i = 0; i < 8; i++)
+        for (var i = 0; i < ShaderLibrary.Slots; i++)
         {
             var source = shader.Sources[i];
             if (source is null) continue;
@@ -418,9 +417,9 @@ internal static class QuadWriter
             output[0] = default;
             output[0].Rect = new Vector4(q.Rect.X, q.Rect.Y, q.Rect.Width, q.Rect.Height);
             // X is 1 when the layer has no filter ops, no mask and normal blending.
-            var fl = q.Resource is UiLayer l
+            var passThrough = q.Resource is UiLayer l
                 && l.Filter.Ops.Count == 0 && !l.HasMask && l.Blend == BlendMode.Normal;
-            output[0].Xform1 = new Vector4(fl ? 1f : 0f, 0, ModeLayerBegin, 0);
+            output[0].Xform1 = new Vector4(passThrough ? 1f : 0f, 0, ModeLayerBegin, 0);
             output[0].Clip = q.Clip;
             return 1;
         }

@@ -830,7 +830,7 @@ internal sealed partial class Session : IDisposable
             {
                 var name = r.Str(); var source = r.Str();
                 // Shader names must be 1 to 128 characters.
-                if (name.Length == 0 || name.Length > 128) throw new CommandException($"invalid shader name: {name}");
+                if (name.Length == 0 || name.Length > Host.Shaders.ShaderLibrary.MaxNameLength) throw new CommandException($"invalid shader name: {name}");
                 _shaders.Define(name, source);
                 break;
             }
@@ -838,8 +838,8 @@ internal sealed partial class Session : IDisposable
             // Which material texture a material image backs.
             case Op.SetMaterialImage:
             {
-                var ordinal = r.I32(); var slot = r.I32(); var streams = r.I32(); var row = r.I32(); var column = r.I32(); var shader = r.I32();
-                _images.SetMaterialTarget(ordinal, slot, streams, row, column, shader);
+                var imageId = r.I32(); var handle = r.I32(); var targetWidth = r.I32(); var targetHeight = r.I32(); var viewWidth = r.I32(); var viewHeight = r.I32();
+                _images.SetMaterialTarget(imageId, handle, targetWidth, targetHeight, viewWidth, viewHeight);
                 break;
             }
 

@@ -79,6 +79,6 @@ public sealed class Commands
     public Commands SetGlyphOverride(int codepoint, string family) => Put(28, 0, codepoint, family);
     public Commands SetEmojiFont(string family) => Put(29, 0, family);
     public Commands SetRootOrder(uint id, int order) => Put(30, id, order);
-    public Commands SetMaterialImage(int ordinal, int slot, int streams, int row, int column, int shader) => Put(31, 0, ordinal, slot, streams, row, column, shader);
+    public Commands SetMaterialImage(int id, int handle, int targetWidth, int targetHeight, int viewWidth, int viewHeight) => Put(31, 0, id, handle, targetWidth, targetHeight, viewWidth, viewHeight);
     public Commands SetCacheDirectory(string name) => Put(32, 0, name);
 }

@@ -16,7 +16,7 @@ namespace Prism.Host.Images;
 internal sealed class ImageLibrary
 {
     // Handle 1 is the gradient atlas; images take 2 and up.
-    private int _nextHandle = 2;
+    private int _nextHandle = GradientAtlas.Handle + 1;
     private readonly Dictionary<string, byte[]> _registered = [];
     private readonly Dictionary<string, NativeTexture?> _loaded = [];
     private readonly HashSet<string> _changed = [];
@@ -165,11 +165,11 @@ internal sealed class ImageLibrary
         return _materials[(panel, material)] = new MaterialImage(engine.Id, material, this);
     }
 
-    /// <summary>Where the renderer drew the material images keyed by <paramref name="ordinal"/>, and at what size.</summary>
-    public void SetMaterialTarget(int ordinal, int slot, int streams, int row, int column, int shader)
+    /// <summary>Where the renderer drew the material images keyed by <paramref name="id"/>, and at what size.</summary>
+    public void SetMaterialTarget(int id, int handle, int targetWidth, int targetHeight, int viewWidth, int viewHeight)
     {
         foreach (var image in _materials.Values)
-            if (image.Id == ordinal) image.SetTarget(slot, streams, row, column, shader);
+            if (image.Id == id) image.SetTarget(handle, targetWidth, targetHeight, viewWidth, viewHeight);
     }
 
     internal void NoteMaterialDrawn(MaterialImage image, float width, float height)

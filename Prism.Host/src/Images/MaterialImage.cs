@@ -80,14 +80,10 @@ internal sealed class MaterialImage : UiTexture
             return;
         }
 
-        int width = targetWidth;
-        int height = targetHeight;
-        int logicalWidth = viewWidth;
-        int logicalHeight = viewHeight;
-        TargetWidth = width;
-        TargetHeight = height;
-        ViewWidth = logicalWidth;
-        ViewHeight = logicalHeight;
+        TargetWidth = targetWidth;
+        TargetHeight = targetHeight;
+        ViewWidth = viewWidth;
+        ViewHeight = viewHeight;
     }
 
     /// <summary>Tells the library the size this material was last drawn at.</summary>

@@ -21,7 +21,7 @@ internal static class VtfDecoder
         uint version = U32(data, 4);
         uint minorVersion = U32(data, 8);
         int lowOffset = (int)U32(data, 12);
-        int real = U16(data, 16), realH = U16(data, 18);
+        int realW = U16(data, 16), realH = U16(data, 18);
         uint flags = U32(data, 20);
         int frames = Math.Max(1, (int)U16(data, 24));
         var fmt = (Format)(int)U32(data, 52); int mips = data[56];
@@ -31,49 +31,49 @@ internal static class VtfDecoder
         int depth = minorVersion >= 2 && data.Length > 65 ? Math.Max(1, (int)U16(data, 63)) : 1;
         // These caps keep later size products in range; 4096×4096×4 still fits the int used for
         // the output buffer.
-        if (version != 7 || real <= 0 || realH <= 0 || mips <= 0 || mips > 16 ||
-            real > 4096 || realH > 4096 || frames > 1024 || depth > 2048) return null;
+        if (version != 7 || realW <= 0 || realH <= 0 || mips <= 0 || mips > 16 ||
+            realW > 4096 || realH > 4096 || frames > 1024 || depth > 2048) return null;
         // Environment maps store six faces per frame, and each face adds to every mip level's
         // size.
         int faces = (flags & FlagEnvmap) != 0 ? 6 : 1;
-        long high;
+        long highOffset;
         long skip;
         if (minorVersion >= 3) {
             // A header too short for the count has no resource entries.
             int resources = data.Length >= 72 ? (int)U32(data, 68) : 0;
-            high = -1;
+            highOffset = -1;
             // Resource entries are 8 bytes each and start at offset 80. The loop stops at the
             // buffer end even when the count is larger. If several entries match, the last one
             // wins.
             for (int i = 0; i < resources && 80 + i * 8 + 8 <= data.Length; i++) {
                 int entry = 80 + i * 8;
                 if (data[entry] == 48 && data[entry + 1] == 0 && data[entry + 2] == 0)
-                    high = U32(data, entry + 4);
+                    highOffset = U32(data, entry + 4);
             }
             // Without a matching resource entry there is no offset for the image data.
-            if (high < 0) return null;
+            if (highOffset < 0) return null;
         } else {
             // Before minor version 3, the image data comes right after the low-resolution
             // thumbnail. A thumbnail format of -1 or a zero width means there is no thumbnail.
             long lowSize = lowFmt == (Format)(-1) || lowW == 0 ? 0 : Size(lowFmt, lowW, lowH);
-            high = lowOffset + lowSize;
+            highOffset = lowOffset + lowSize;
         }
-        skip = high;
+        skip = highOffset;
         // Smaller mips come before the largest one, so their sizes are skipped to reach it. Each
         // size covers all frames, faces and depth slices. For example, a 256×256 DXT1 image with 2
         // mips skips one 128×128 level: 32×32 blocks × 8 = 8192 bytes. A checked overflow throws
         // instead of wrapping.
         for (int mip = mips - 1; mip > 0 && skip <= data.Length; mip--)
-            skip += checked(Size(fmt, Math.Max(1, real >> mip), Math.Max(1, realH >> mip))
+            skip += checked(Size(fmt, Math.Max(1, realW >> mip), Math.Max(1, realH >> mip))
                 * frames * faces * Math.Max(1, depth >> mip));
-        long bytes = Size(fmt, real, realH);
+        long bytes = Size(fmt, realW, realH);
         // An unknown format gives a size of -1, which also covers a skip that went wrong through
         // it.
         if (bytes <= 0 || skip < 0 || skip + bytes > data.Length) return null;
         // Convert returns null for formats that have a size but no converter, such as P8, UV88 and
         // the 16-bit formats. In that case width and height stay 0.
-        byte[]? o = Convert(fmt, data.Slice((int)skip, (int)bytes), real, realH);
-        if (o != null) { width = real; height = realH; }
+        byte[]? o = Convert(fmt, data.Slice((int)skip, (int)bytes), realW, realH);
+        if (o != null) { width = realW; height = realH; }
         return o;
     }
 
@@ -106,16 +106,16 @@ internal static class VtfDecoder
             case Format.BGRX8888: for (int i = 0; i < n; i++) Put(o, i, src[i*4+2], src[i*4+1], src[i*4], 255); break;
             case Format.RGB888:
             case Format.RGB888Bluescreen:
-                for (int i = 0; i < n; i++) Put(o, i, src[i*3], src[i*3+1], src[i*3+2], Blue(f, src[i*3], src[i*3+1], src[i*3+2])); break;
+                for (int i = 0; i < n; i++) Put(o, i, src[i*3], src[i*3+1], src[i*3+2], BluescreenAlpha(f, src[i*3], src[i*3+1], src[i*3+2])); break;
             case Format.BGR888:
             case Format.BGR888Bluescreen:
-                for (int i = 0; i < n; i++) Put(o, i, src[i*3+2], src[i*3+1], src[i*3], Blue(f, src[i*3+2], src[i*3+1], src[i*3])); break;
+                for (int i = 0; i < n; i++) Put(o, i, src[i*3+2], src[i*3+1], src[i*3], BluescreenAlpha(f, src[i*3+2], src[i*3+1], src[i*3])); break;
             case Format.RGB565:
             case Format.BGR565:
                 for (int i = 0; i < n; i++) {
                     int v = src[i*2] | src[i*2+1] << 8;
-                    byte a = Expand(v & 31, 5), b = Expand(v >> 5 & 63, 6), c = Expand(v >> 11 & 31, 5);
-                    if (f == Format.RGB565) Put(o, i, a, b, c, 255); else Put(o, i, c, b, a, 255);
+                    byte low = Expand(v & 31, 5), mid = Expand(v >> 5 & 63, 6), high = Expand(v >> 11 & 31, 5);
+                    if (f == Format.RGB565) Put(o, i, low, mid, high, 255); else Put(o, i, high, mid, low, 255);
                 } break;
             case Format.BGRA4444:
                 for (int i = 0; i < n; i++) { int v = src[i*2] | src[i*2+1] << 8;
@@ -140,7 +140,7 @@ internal static class VtfDecoder
     /// Only the bluescreen formats key out pure blue (0,0,255) to alpha 0; every other pixel is
     /// opaque.
     /// </summary>
-    private static byte Blue(Format f, byte r, byte g, byte b) => (f is Format.RGB888Bluescreen or Format.BGR888Bluescreen)
+    private static byte BluescreenAlpha(Format f, byte r, byte g, byte b) => (f is Format.RGB888Bluescreen or Format.BGR888Bluescreen)
         && r == 0 && g == 0 && b == 255 ? (byte)0 : (byte)255;
 
     /// <summary>

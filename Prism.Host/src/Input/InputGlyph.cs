@@ -145,7 +145,7 @@ internal sealed class InputGlyph : Panel
     private void ApplyImage()
     {
         if (Glyph is null) Style.Unset(StyleProperty.BackgroundImage);
-        else Style.SetObject(StyleProperty.BackgroundImage, new ImageSource("input://" + Glyph));
+        else Style.SetObject(StyleProperty.BackgroundImage, new ImageSource(InputGlyphs.Scheme + Glyph));
         Layout.MarkDirty();
     }
 }

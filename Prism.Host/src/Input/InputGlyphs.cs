@@ -335,11 +335,10 @@ internal static class InputGlyphs
                 {
                     if (entry.Name.EndsWith(".svg", StringComparison.OrdinalIgnoreCase))
                     {
-                        string name = entry.Name;
                         // Drops ".svg" and lowercases, so "Xbox_A.svg" is stored as "xbox_a". Only
                         // the file name counts, so same-named files in two folders collide and the
                         // later one wins.
-                        entries[name[..^4].ToLowerInvariant()] = entry;
+                        entries[entry.Name[..^4].ToLowerInvariant()] = entry;
                     }
                 }
             }
@@ -415,13 +414,13 @@ internal static class InputGlyphs
         {
             stem = keyboard;
         }
-        else if (sPadKeys.TryGetValue(key, out string? padName))
+        else if (sPadKeys.TryGetValue(key, out string? padButton))
         {
             // An unknown pad falls back to xbox, so a pad name always resolves against some
             // platform.
             Dictionary<string, string> buttons = sPadButtons[NormalizePad(pad)];
 
-            if (buttons.TryGetValue(padName, out string? padStem))
+            if (buttons.TryGetValue(padButton, out string? padStem))
             {
                 stem = padStem;
             }
@@ -436,11 +435,11 @@ internal static class InputGlyphs
         if (colored)
         {
             // The coloured variant, where the pack has one.
-            string brighter = stem.Replace("_button_", "_button_color_", StringComparison.Ordinal);
+            string coloredStem = stem.Replace("_button_", "_button_color_", StringComparison.Ordinal);
 
-            if (brighter != stem && Exists(brighter))
+            if (coloredStem != stem && Exists(coloredStem))
             {
-                stem = brighter;
+                stem = coloredStem;
             }
         }
 

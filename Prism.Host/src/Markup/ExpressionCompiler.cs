@@ -41,8 +41,8 @@ public static class ExpressionCompiler
     {
         // The length cap runs before tokenizing, so an oversized source costs nothing beyond this
         // check.
-        if (source.Length > 1024)
-            throw new MarkupCompiler.MarkupException("longer than 1024 characters");
+        if (source.Length > MarkupCompiler.MaxExpressionLength)
+            throw new MarkupCompiler.MarkupException($"longer than {MarkupCompiler.MaxExpressionLength} characters");
         var tokens = Tokenize(source);
         var compiler = new Compiler(tokens, doc);
         compiler.Expression(0);
@@ -195,8 +195,8 @@ public static class ExpressionCompiler
         /// </summary>
         private void Emit(Op op)
         {
-            if (++_ops > 256)
-                throw new MarkupCompiler.MarkupException("more than 256 operations");
+            if (++_ops > MarkupCompiler.MaxProgramOps)
+                throw new MarkupCompiler.MarkupException($"more than {MarkupCompiler.MaxProgramOps} operations");
             Code.Add((byte)op);
         }
 
@@ -233,8 +233,8 @@ public static class ExpressionCompiler
         {
             // _depth is decremented only on normal return; a thrown exception abandons the whole
             // compiler, so no unwinding is needed.
-            if (++_depth > 32)
-                throw new MarkupCompiler.MarkupException("nested deeper than 32");
+            if (++_depth > MarkupCompiler.MaxExpressionDepth)
+                throw new MarkupCompiler.MarkupException($"nested deeper than {MarkupCompiler.MaxExpressionDepth}");
             Unary();
             while (true)
             {

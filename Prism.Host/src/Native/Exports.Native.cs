@@ -249,7 +249,7 @@ public static unsafe partial class Exports
         public readonly record struct ImageInfo(int Width, int Height, int Frames);
 
         /// <summary>Every frame's pixels back to back, each frame's delay in milliseconds, and the loop count (0 = forever).</summary>
-        public sealed record Decoded(byte[] B, int[] Delays, int Loops);
+        public sealed record Decoded(byte[] Bgra, int[] Delays, int Loops);
 
         public static ImageInfo? Info(byte[] data)
         {

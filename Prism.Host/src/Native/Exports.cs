@@ -50,9 +50,9 @@ public static unsafe partial class Exports
     {
         // Both checks matter: the version guards the layout's meaning, and the size guards against
         // reading past a shorter table the native side handed over.
-        if (api.Version != 26 || api.Size < sizeof(NativeApi))
+        if (api.Version != Abi.Version || api.Size < sizeof(NativeApi))
         {
-            throw new InvalidOperationException("native API mismatch (managed expects v26)");
+            throw new InvalidOperationException($"native API mismatch (managed expects v{Abi.Version})");
         }
 
         // Stored before anything else is wired, because the log sink, clipboard and the image and
@@ -239,29 +239,24 @@ public static unsafe partial class Exports
             ReadFile = ReadFile,
             Upload = static (id, w, h, data) => s_api.UploadImage(id, w, h, data),
             Release = static id => s_api.ReleaseImage(id),
-            SvgSize = static bytes =>
-            {
-                SvgSize? d = SvgImage.Dimensions(bytes);
-
-                return d is { } s ? ((float, float)?) (s.Width, s.Height) : null;
-            },
-            WebpInfo = static bytes => Webp.Info(bytes) is { } info ? ((int, int, int)?) (info.Width, info.Height, info.Frames) : null,
-            WebpDecode = static (bytes, maxSide) => Webp.Decode(bytes, maxSide) is { } d ? ((byte[], int[], int)?) (d.B, d.Delays, d.Loops) : null,
+            SvgSize = static bytes => SvgImage.Dimensions(bytes) is { } s ? (s.Width, s.Height) : null,
+            WebpInfo = static bytes => Webp.Info(bytes) is { } info ? (info.Width, info.Height, info.Frames) : null,
+            WebpDecode = static (bytes, maxSide) => Webp.Decode(bytes, maxSide) is { } d ? (d.Bgra, d.Delays, d.Loops) : null,
             SteamAvatar = static (id, size) =>
             {
                 // The size picks a level, 96 and up giving 2 and 48 up giving 1, then raised to at
                 // least AvatarMinLevel. For example size 64 with a minimum of 2 becomes 2.
-                int small = Math.Clamp(size >= 96 ? 2 : size >= 48 ? 1 : 0, (int) s_api.AvatarMinLevel, 2);
-                byte[]? avatar = small == 2 && s_api.AvatarLarge != null ? s_api.AvatarLarge(id) : null;
+                int level = Math.Clamp(size >= 96 ? 2 : size >= 48 ? 1 : 0, (int) s_api.AvatarMinLevel, 2);
+                byte[]? avatar = level == 2 && s_api.AvatarLarge != null ? s_api.AvatarLarge(id) : null;
 
                 // The first 8 bytes are read as two little-endian ints, width then height;
                 // anything shorter counts as no avatar.
                 return avatar != null && avatar.Length >= 8
                     ? (1, avatar, BitConverter.ToInt32(avatar, 0), BitConverter.ToInt32(avatar, 4))
-                    : ((int, byte[]?, int, int)) ((s_api.AvatarSmall(id, (uint) small) ?? []) is { Length: >= 8 } raw ? (1, raw, BitConverter.ToInt32(raw, 0), BitConverter.ToInt32(raw, 4)) : (0, [], 0, 0));
+                    : ((int, byte[]?, int, int)) ((s_api.AvatarSmall(id, (uint) level) ?? []) is { Length: >= 8 } raw ? (1, raw, BitConverter.ToInt32(raw, 0), BitConverter.ToInt32(raw, 4)) : (0, [], 0, 0));
             },
             MaterialImages = s_api.EngineTexture != null,
-            EngineTexture = static path => s_api.EngineTexture!((uint) path.Length, path) is { } d ? ((int, int, int)?) (d.Width, d.Height, d.Id) : null,
+            EngineTexture = static path => s_api.EngineTexture!((uint) path.Length, path) is { } d ? (d.Width, d.Height, d.Id) : null,
 
             // Only the file-backed playback kinds reach ReadFile — a source or stream
             // instance has bytes nobody gave it, so there the payload arrives here.
@@ -270,7 +265,7 @@ public static unsafe partial class Exports
                 // An empty payload means the file-backed case, so the bytes are loaded by name; a
                 // read failure becomes a status-less error result.
                 byte[]? file = bytes.Length > 0 ? bytes : ReadFile("", MovieLibrary.NameOf(id));
-                return file == null ? ((MovieStatus?, string)) (null, "cannot read the file") : s_api.MovieOpen(id, file);
+                return file == null ? (null, "cannot read the file") : s_api.MovieOpen(id, file);
             },
             MovieControl = static (id, op, a) => s_api.MovieControl(id, op, a),
             MovieStatus = static id => s_api.MovieStatus(id),

@@ -6,7 +6,7 @@ namespace Prism.Host.Shaders;
 /// The properties byte decomposes as <c>pb · 45 + lp · 9 + lc</c>. A corrupt or truncated stream is
 /// reported as <c>null</c> rather than as an exception.
 /// </summary>
-internal static partial class Lzma
+internal static class Lzma
 {
     private const int ProbBits = 11;
     /// <summary>
@@ -66,7 +66,7 @@ internal static partial class Lzma
     {
     }
 
-    private ref partial struct Decoder
+    private ref struct Decoder
     {
         /// <summary>
         /// A choice bit pair, then 16 low-length trees of 8 entries at 128, 16 mid trees at 128
@@ -412,8 +412,7 @@ internal static partial class Lzma
         private void Literal(int state, uint rep0)
         {
             // At the start of the output there is no previous byte, so the context uses 0.
-            int prev = this._outPos > 0 ? this._out[this._outPos - 1] : 0;
-            int prevByte = prev;
+            int prevByte = this._outPos > 0 ? this._out[this._outPos - 1] : 0;
             // Context is the low lp bits of the position followed by the top lc bits of the
             // previous byte.
             int context = ((((this._outPos & (1 << this._lp) - 1) << this._lc)) + (prevByte >>> (8 - this._lc)));
@@ -455,6 +454,17 @@ internal static partial class Lzma
 
             // symbol now holds the 0x100 sentinel plus 8 decoded bits.
             this.Put((byte) (symbol - 0x100));
+        }
+
+        /// <summary>The next packed byte; reading past the packed data means the stream is truncated.</summary>
+        private byte ReadByte()
+        {
+            if (this._inPos >= this._in.Length)
+            {
+                throw new CorruptException();
+            }
+
+            return this._in[this._inPos++];
         }
     }
 }

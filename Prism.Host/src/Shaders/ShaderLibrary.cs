@@ -417,14 +417,14 @@ internal sealed class ShaderLibrary
     private static System.Numerics.Vector4 ParseVector(string text)
     {
         var vector = System.Numerics.Vector4.Zero;
-        int slot = 0;
+        int component = 0;
         foreach (string part in text.Split([' ', ',', '\t', '[', ']', '{', '}'], StringSplitOptions.RemoveEmptyEntries))
         {
             // Parts past the fourth are ignored. Missing parts stay 0, so "1,2" gives (1, 2, 0,
             // 0).
-            if (slot >= 4)
+            if (component >= 4)
                 break;
-            vector[slot++] = ParseFloat(part);
+            vector[component++] = ParseFloat(part);
         }
         return vector;
     }

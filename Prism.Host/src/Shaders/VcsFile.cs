@@ -9,7 +9,7 @@ namespace Prism.Host.Shaders;
 /// </summary>
 /// <remarks>
 /// Every record's size and bounds, and the bytecode, are walked before they are trusted. The constants of a shader are read from
-/// its constant table (<see cref="Constants"/>). Packed blocks are LZMA streams, decoded by <see cref="Shaders.Lzma"/>.
+/// its constant table (<see cref="Constants"/>). Packed blocks are LZMA streams, decoded by <see cref="Lzma"/>.
 /// </remarks>
 internal static class VcsFile
 {
@@ -33,11 +33,11 @@ internal static class VcsFile
     public sealed record Info(int Version, int TotalCombos, int DynamicCombos, int StaticCombos);
 
     /// <summary>
-    /// Only one of Lzma and Stored may be set on a block; both or neither is rejected as
+    /// Only one of LzmaFlag and StoredFlag may be set on a block; both or neither is rejected as
     /// unsupported packing.
     /// </summary>
-    private const uint Lzma = 0x40000000;
-    private const uint Stored = 0x80000000; // compressed-block flags (the top bits of a block's size word)
+    private const uint LzmaFlag = 0x40000000;
+    private const uint StoredFlag = 0x80000000; // compressed-block flags (the top bits of a block's size word)
     private const uint SizeMask = 0x3FFFFFFF;
     /// <summary>
     /// A size word equal to End ends the combo's block list early, before the combo's end offset.
@@ -56,8 +56,8 @@ internal static class VcsFile
         // 28 is the fixed header; the directory and duplicate table follow it.
         if (file.Length < 28) { error = "not a shader file (too short)"; return null; }
 
-        int magic = I32(file, 0);
-        if (magic != 6) { error = magic is >= 1 and <= 5 ? $"shader file version {magic}: only version 6 (ShaderCompile's) is supported" : "not a shader file"; return null; }
+        int version = I32(file, 0);
+        if (version != 6) { error = version is >= 1 and <= 5 ? $"shader file version {version}: only version 6 (ShaderCompile's) is supported" : "not a shader file"; return null; }
 
         int totalCombos = I32(file, 4), dynamicCombos = I32(file, 8), staticCombos = I32(file, 20);
         // The directory holds one more entry than there are combos, since each entry's end is the
@@ -67,7 +67,7 @@ internal static class VcsFile
         { error = "corrupt shader file (header)"; return null; }
         // Info is set before the remaining checks, so a caller can still see the header shape when
         // a later step fails.
-        info = new Info(magic, totalCombos, dynamicCombos, staticCombos - 1);
+        info = new Info(version, totalCombos, dynamicCombos, staticCombos - 1);
 
         int dirStart = 28, dupStart = dirStart + staticCombos * 8;
         // The 4 bytes are the duplicate count that follows the directory.
@@ -106,8 +106,8 @@ internal static class VcsFile
             byte[]? unpacked;
             // An Unpack failure sets error and returns null, which the check below passes straight
             // back.
-            if ((size & (Lzma | Stored)) == Lzma) unpacked = Unpack(block, out error);
-            else if ((size & (Lzma | Stored)) == Stored) { unpacked = block.ToArray(); error = ""; } // stored (uncompressed) block
+            if ((size & (LzmaFlag | StoredFlag)) == LzmaFlag) unpacked = Unpack(block, out error);
+            else if ((size & (LzmaFlag | StoredFlag)) == StoredFlag) { unpacked = block.ToArray(); error = ""; } // stored (uncompressed) block
             else { error = "unsupported shader file packing (only LZMA and stored blocks)"; return null; }
             if (unpacked is null) return null;
 
@@ -143,7 +143,7 @@ internal static class VcsFile
         if (unpackedSize < 0 || unpackedSize > MaxBlockBytes || packedSize < 0 || packedSize > block.Length - 17)
         { error = unpackedSize > MaxBlockBytes ? $"a shader block unpacks to more than {MaxBlockBytes / (1024 * 1024)} MB" : "corrupt shader file (LZMA sizes)"; return null; }
         // Properties are bytes 12 to 16; the packed data starts at 17.
-        var decoded = Shaders.Lzma.Decode(block.Slice(12, 5), block.Slice(17, packedSize), unpackedSize);
+        var decoded = Lzma.Decode(block.Slice(12, 5), block.Slice(17, packedSize), unpackedSize);
         error = decoded is null ? "corrupt shader file (LZMA data)" : "";
         return decoded;
     }
