@@ -96,7 +96,7 @@ internal sealed class TextServices
     /// <param name="read">Reads a file given a path id and a path; returns null when it is missing.</param>
     public void LoadGameFonts(IReadOnlyList<string> paths, Func<string, string, byte[]?> read)
     {
-        List<string> todo = new List<string>();
+        List<string> toRead = new List<string>();
 
         // Checking the cap and adding to the set happen under one lock, so two clients cannot both
         // pass the limit or queue the same path twice.
@@ -113,12 +113,12 @@ internal sealed class TextServices
                 // missing or too large is not retried on a later call.
                 if (TextServices.IsGameFontPath(path) && this._gameFonts.Add(path))
                 {
-                    todo.Add(path);
+                    toRead.Add(path);
                 }
             }
         }
 
-        if (todo.Count == 0)
+        if (toRead.Count == 0)
         {
             return;
         }
@@ -128,9 +128,9 @@ internal sealed class TextServices
         {
             // Each batch is a fresh list handed whole to the queue, so AddArrivedFonts never sees
             // one that is still being filled.
-            List<(string Path, byte[]? Bytes)> batch = new List<(string, byte[]?)>(todo.Count);
+            List<(string Path, byte[]? Bytes)> batch = new List<(string, byte[]?)>(toRead.Count);
 
-            foreach (string path in todo)
+            foreach (string path in toRead)
             {
                 try
                 {
