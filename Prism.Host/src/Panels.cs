@@ -149,16 +149,15 @@ internal static class PrismDefaultStyles
 
     private static StyleSheet? s_sheet;
 
-    /// <summary>DefaultCss, parsed once, every rule's load order lowered by 50000.</summary>
-    public static StyleSheet Sheet
+    /// <summary>DefaultCss, parsed once, as defaults.</summary>
+    public static StyleSheet Sheet => s_sheet ??= Defaults(DefaultCss, "prism-defaults.scss");
+
+    /// <summary>A sheet of defaults: every rule's load order lowered by 50000.</summary>
+    public static StyleSheet Defaults(string css, string name)
     {
-        get
-        {
-            if (s_sheet is not null) return s_sheet;
-            var sheet = StyleSheet.Parse(DefaultCss, "prism-defaults.scss");
-            // Lowering load order puts these defaults behind any page rule of equal specificity.
-            foreach (var node in sheet.Nodes) node.LoadOrder -= 50_000;
-            return s_sheet = sheet;
-        }
+        var sheet = StyleSheet.Parse(css, name);
+        // Lowering load order puts these defaults behind any page rule of equal specificity.
+        foreach (var node in sheet.Nodes) node.LoadOrder -= 50_000;
+        return sheet;
     }
 }

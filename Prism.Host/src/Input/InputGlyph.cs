@@ -40,10 +40,7 @@ internal sealed class InputGlyph : Panel
             // The sheet is cached lazily without a lock; concurrent first reads may parse twice
             // and keep either result.
             if (s_sheet is not null) return s_sheet;
-            var sheet = StyleSheet.Parse(DefaultCss, "inputglyph-defaults.scss");
-            // Lowering load order puts these defaults behind any page rule of equal specificity.
-            foreach (var node in sheet.Nodes) node.LoadOrder -= 50_000;
-            return s_sheet = sheet;
+            return s_sheet = PrismDefaultStyles.Defaults(DefaultCss, "inputglyph-defaults.scss");
         }
     }
 
